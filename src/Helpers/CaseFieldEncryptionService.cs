@@ -1,0 +1,10 @@
+using alteNor.Data;
+
+namespace alteNor.Helpers;
+
+internal sealed class CaseFieldEncryptionService : FieldEncryptionServiceBase
+{
+    public CaseFieldEncryptionService(EncryptionKeyService keyService) : base(keyService)
+    {
+    }
+}

@@ -1,0 +1,73 @@
+using System;
+using System.Threading;
+using System.Threading.Tasks;
+using alteNor.Data;
+
+namespace alteNor.Helpers;
+
+/// <summary>
+/// Single coordinator for Cases sync to avoid concurrent SyncNowAsync on the same repository.
+/// Supports pending ("sync again when current sync completes") so changes made
+/// during sync are pushed.
+/// </summary>
+internal static class CasesSyncCoordinator
+{
+    private static readonly SemaphoreSlim Gate = new(1, 1);
+    private static volatile bool _pending;
+    private static volatile bool _isSyncing;
+
+    public static event Action? OnSyncStarted;
+    public static event Action? OnSyncCompleted;
+
+    public static bool IsSyncing => _isSyncing;
+
+    public static void RequestSyncNow(CasesRepository repo)
+    {
+        _ = RunSingleFlightAsync(repo);
+    }
+
+    private static async Task RunSingleFlightAsync(CasesRepository repo)
+    {
+        if (repo == null) return;
+        if (!OnlineSyncRetryService.IsOnline()) return;
+        if (!await Gate.WaitAsync(0).ConfigureAwait(false))
+        {
+            _pending = true;
+            return;
+        }
+
+        try
+        {
+            do
+            {
+                _pending = false;
+                _isSyncing = true;
+                OnSyncStarted?.Invoke();
+                bool ok = false;
+                try
+                {
+                    await CasesSyncService.SyncNowAsync(repo).ConfigureAwait(false);
+                    ok = true;
+                }
+                catch (UnauthorizedAccessException)
+                {
+                    SyncErrorNotifier.Notify("Cases", "Unauthorized – please sign in again.");
+                }
+                catch (Exception ex)
+                {
+                    SyncErrorNotifier.Notify("Cases", ex.Message);
+                }
+                finally
+                {
+                    _isSyncing = false;
+                    OnSyncCompleted?.Invoke();
+                    if (ok) SyncErrorNotifier.NotifySuccess();
+                }
+            } while (_pending);
+        }
+        finally
+        {
+            Gate.Release();
+        }
+    }
+}

@@ -1,0 +1,4 @@
+namespace alteNor.Helpers
+{
+    internal sealed record DecryptedFile(MlofHeader Header, byte[] Plaintext);
+}

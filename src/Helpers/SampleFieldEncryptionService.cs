@@ -1,0 +1,10 @@
+using alteNor.Models;
+
+namespace alteNor.Helpers;
+
+internal sealed class SampleFieldEncryptionService : FieldEncryptionServiceBase
+{
+    public SampleFieldEncryptionService(EncryptionKeyService keyService) : base(keyService)
+    {
+    }
+}

@@ -1,0 +1,24 @@
+using alteNor.Helpers;
+
+namespace alteNor.Models;
+
+public sealed class CaseNote
+{
+    public int Id { get; set; }
+
+    public int CaseId { get; set; }
+
+    /// <summary>
+    /// Reference to the owning case's Uid.
+    /// </summary>
+    public string CaseUid { get; set; } = "";
+
+    public int? RemoteId { get; set; }
+    public string Uid { get; set; } = "";
+    public DateTimeOffset NoteDate { get; set; } = GreekTime.Today;
+    public string Text { get; set; } = "";
+
+    public DateTimeOffset? DeletedAt { get; set; }
+    public DateTimeOffset CreatedAt { get; set; } = DateTimeOffset.UtcNow;
+    public DateTimeOffset UpdatedAt { get; set; } = DateTimeOffset.UtcNow;
+}

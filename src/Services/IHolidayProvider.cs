@@ -1,0 +1,8 @@
+using System;
+
+namespace alteNor.Helpers;
+
+public interface IHolidayProvider
+{
+    bool IsHoliday(DateTime date);
+}

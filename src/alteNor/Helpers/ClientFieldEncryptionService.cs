@@ -1,0 +1,9 @@
+namespace alteNor.Helpers
+{
+    internal sealed class ClientFieldEncryptionService : FieldEncryptionServiceBase
+    {
+        public ClientFieldEncryptionService(EncryptionKeyService keyService) : base(keyService)
+        {
+        }
+    }
+}
