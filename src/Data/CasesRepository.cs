@@ -6,7 +6,7 @@ namespace alteNor.Data;
 public sealed partial class CasesRepository
 {
     #region Sync support: server-authoritative upserts + sync state
-    public async Task UpsertFromServerAsync(Case incoming, List<string>? clientUids, List<CaseNote> notes, List<CaseDeadline> deadlines, List<CaseFile> files)
+    public async Task UpsertFromServerAsync(Case incoming, List<string>? clientUids, List<CaseNote>? notes = null, List<CaseDeadline>? deadlines = null, List<CaseFile>? files = null)
     {
         if (string.IsNullOrWhiteSpace(incoming.Uid))
             return;

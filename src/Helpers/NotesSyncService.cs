@@ -360,7 +360,7 @@ namespace alteNor.Helpers
                 var deleted = ParseDate(r.DeletedAt);
 
                 await repo.UpsertNoteFromServerAsync(
-                    noteUid: uid,
+                    uid: uid,
                     caseUid: caseUid,
                     noteDate: date,
                     text: text,

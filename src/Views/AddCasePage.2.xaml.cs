@@ -1,6 +1,5 @@
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
-using alteNor.Services;
 using System;
 using System.IO;
 using System.Linq;
@@ -37,7 +36,7 @@ namespace alteNor.Views
                 foreach (var deadlineId in _selectedDeadlineIds.ToList())
                 {
                     var d = _deadlines.FirstOrDefault(x => x.Id == deadlineId);
-                    if (d != null) _deadlineReminders.Cancel(d.Id.ToString());
+                    if (d != null) _deadlineReminders.CancelForDeadline(d.Id);
                     await _repo.RemoveDeadlineAsync(deadlineId);
                     if (_editingDeadlineId == deadlineId)
                     {
@@ -209,6 +208,7 @@ namespace alteNor.Views
             }
         }
 
+#if false // older form of OnOpenCaseFile, written against members that no longer exist
         private async void OnFileClick(object sender, RoutedEventArgs e)
         {
             if (sender is not Button btn || btn.Tag is not string encryptedRelativePath) return;
@@ -264,5 +264,6 @@ namespace alteNor.Views
                 ShowError(ex.Message);
             }
         }
+#endif
     }
 }

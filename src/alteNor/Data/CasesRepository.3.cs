@@ -1,6 +1,5 @@
 using Microsoft.Data.Sqlite;
 using alteNor.Models;
-using alteNor.Services;
 
 namespace alteNor.Data;
 

@@ -393,7 +393,7 @@ WHERE (cf.DeletedAt IS NULL OR cf.DeletedAt = '')
             return caseIds.Count;
         }
 
-        public async Task<List<Case>> SearchAsync(string? search)
+        public async Task<List<Case>> SearchAsync(string? search = null)
         {
             using var c = Conn();
             await c.OpenAsync();

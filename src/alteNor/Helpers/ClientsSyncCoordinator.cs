@@ -2,7 +2,6 @@ using System;
 using System.Threading;
 using System.Threading.Tasks;
 using alteNor.Data;
-using alteNor.Services;
 
 namespace alteNor.Helpers
 {

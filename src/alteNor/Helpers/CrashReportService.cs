@@ -8,7 +8,7 @@ using System.Text;
 using System.Text.Json;
 using System.Threading.Tasks;
 using alteNor.Localization;
-using alteNor.LocalData;
+using static alteNor.Helpers.LocalData;
 using alteNor.Models;
 
 namespace alteNor.Helpers

@@ -1,5 +1,5 @@
 using alteNor.Data;
-using alteNor.LocalData;
+using static alteNor.Helpers.LocalData;
 using alteNor.Models;
 using System;
 using System.Collections.Generic;
@@ -215,8 +215,8 @@ internal static class DeadlinesSyncService
             if (string.IsNullOrWhiteSpace(remoteUid) || string.IsNullOrWhiteSpace(remoteCaseUid)) continue;
 
             var decRes = enc.TryDecrypt(r.EncryptedBody);
-            var plain = decRes.plaintext;
-            if (!decRes.wasEncrypted)
+            var plain = decRes.value;
+            if (!decRes.success)
             {
                 failed++;
                 SyncErrorNotifier.Notify("Deadlines", $"Decryption failed for deadline {remoteUid}");

@@ -1,4 +1,4 @@
-using alteNor.LocalData;
+using static alteNor.Helpers.LocalData;
 using System;
 
 namespace alteNor.Helpers;

@@ -132,26 +132,31 @@ namespace alteNor.Helpers
             byte[] privateKey = LoadMlKem768PrivateKeyBytes();
             try
             {
-                PQCrypto.IO.IKeyEncapsulationProvider provider = GetMlKem768Provider();
-                using (PQCrypto.IO.MemorySafe protectedPrivateKey = PQCrypto.IO.ProtectMemoryManager.Rent(privateKey))
-                {
-                    PQCrypto.IO.IKeyEncapsulationPrivateKey privateKeyParam = new PQCrypto.IO.Internal.KeyEncapsulationPrivateKey(
-                        PQCrypto.IO.KeyEncapsulationAlgorithm.MlKem768,
-                        PQCrypto.IO.LibVersion.V1_1,
-                        protectedPrivateKey);
-                    PQCrypto.IO.IKeyEncapsulationCiphertext encoded = new PQCrypto.IO.Internal.KeyEncapsulationCiphertext(
-                        PQCrypto.IO.KeyEncapsulationAlgorithm.MlKem768,
-                        PQCrypto.IO.LibVersion.V1_1,
-                        ciphertext);
-                    PQCrypto.IO.IKeyEncapsulationResult result = provider.Decapsulation(
-                        ref encoded,
-                        ref privateKeyParam);
-                    return CopySharedSecret(result.KeyEncapsulationSharedSecret);
-                }
+                return DecapsulateMlKem768(ciphertext, privateKey);
             }
             finally
             {
                 CryptographicOperations.ZeroMemory(privateKey);
+            }
+        }
+
+        private byte[] DecapsulateMlKem768(byte[] ciphertext, byte[] privateKey)
+        {
+            PQCrypto.IO.IKeyEncapsulationProvider provider = GetMlKem768Provider();
+            using (PQCrypto.IO.MemorySafe protectedPrivateKey = PQCrypto.IO.ProtectMemoryManager.Rent(privateKey))
+            {
+                PQCrypto.IO.IKeyEncapsulationPrivateKey privateKeyParam = new PQCrypto.IO.Internal.KeyEncapsulationPrivateKey(
+                    PQCrypto.IO.KeyEncapsulationAlgorithm.MlKem768,
+                    PQCrypto.IO.LibVersion.V1_1,
+                    protectedPrivateKey);
+                PQCrypto.IO.IKeyEncapsulationCiphertext encoded = new PQCrypto.IO.Internal.KeyEncapsulationCiphertext(
+                    PQCrypto.IO.KeyEncapsulationAlgorithm.MlKem768,
+                    PQCrypto.IO.LibVersion.V1_1,
+                    ciphertext);
+                PQCrypto.IO.IKeyEncapsulationResult result = provider.Decapsulation(
+                    ref encoded,
+                    ref privateKeyParam);
+                return CopySharedSecret(result.KeyEncapsulationSharedSecret);
             }
         }
 
@@ -392,6 +397,35 @@ namespace alteNor.Helpers
 
         private static bool TryDecodeMlKem768PrivateKey(string? text, out byte[] keyBytes)
             => TryDecodeKeyBytes(text, MlKem768PrivateKeyLength, out keyBytes);
+
+        /// <summary>
+        /// Checks that the text holds a 2400-byte ML-KEM-768 private key and, when the server public key
+        /// is loaded, that the key opens what that public key sealed.
+        /// </summary>
+        private PrivateKeyImportResult ValidateMlKem768PrivateKeyText(string privateKeyText)
+        {
+            if (!TryDecodeMlKem768PrivateKey(privateKeyText, out byte[] privateKey))
+                return PrivateKeyImportResult.Fail("Invalid ML-KEM-768 private key format.");
+            try
+            {
+                if (GetCurrentKeyAlgorithm() != EncryptionKeyAlgorithm.MlKem768)
+                    return PrivateKeyImportResult.Ok();
+
+                MlKemEncapsulationResult sealedSecret = EncapsulateMlKem768();
+                byte[] openedSecret = DecapsulateMlKem768(sealedSecret.Ciphertext, privateKey);
+                return CryptographicOperations.FixedTimeEquals(openedSecret, sealedSecret.SharedSecret)
+                    ? PrivateKeyImportResult.Ok()
+                    : PrivateKeyImportResult.Fail("The private key does not match this user's public key.");
+            }
+            catch (Exception ex)
+            {
+                return PrivateKeyImportResult.Fail("Invalid private key: " + ex.Message);
+            }
+            finally
+            {
+                CryptographicOperations.ZeroMemory(privateKey);
+            }
+        }
 
         private string? NormalizeMlKemPrivateKeyText(string? text, out string error)
         {
@@ -710,7 +744,7 @@ namespace alteNor.Helpers
 
             MatchCollection pemMatches = Regex.Matches(
                 trimmed,
-                @"-----BEGIN [^-]+-----\s*(?<body>[A-Za-z0-9+/=_\-\r\n\t ]+)\s*-----END [^-]+-----",
+                @"-----BEGIN .+?-----\s*(?<body>[A-Za-z0-9+/=_\-\r\n\t ]+)\s*-----END .+?-----",
                 RegexOptions.IgnoreCase);
 
             foreach (Match match in pemMatches)

@@ -420,7 +420,7 @@ namespace alteNor.Helpers
                     DeletedAt = deletedAt,
                 }; 
 
-                await repo.UpsertFileFromServerAsync(incoming).ConfigureAwait(false);
+                await repo.UpsertCaseFileFromServerAsync(incoming).ConfigureAwait(false);
                 if (incoming.Id > 0) 
                 {
                     await repo.MarkFileMetadataSyncedAsync(incoming.Id, dto.Id).ConfigureAwait(false);

@@ -2,7 +2,7 @@ using System;
 using System.Globalization;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
-using alteNor.Helpers.LocalData;
+using static alteNor.Helpers.LocalData;
 
 namespace alteNor.Localization;
 

@@ -17,13 +17,10 @@ using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Media;
 using Microsoft.UI.Xaml.Navigation;
 using Microsoft.UI.Xaml.Input;
-using alteNor.Authentication;
 using alteNor.Helpers;
 using alteNor.Localization;
 using alteNor.Models;
 using alteNor.Notifications;
-using alteNor.Services;
-using alteNor.ViewModels;
 using Microsoft.Win32;                 // HKEY_CURRENT_USER
 using WinRT.Interop;                   // InitializeWithWindow
 

@@ -7,12 +7,9 @@ using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Media;
 using Microsoft.UI.Xaml.Navigation;
-using alteNor.Authentication;
 using alteNor.Helpers;
 using alteNor.Localization;
 using alteNor.Models;
-using alteNor.Services;
-using alteNor.ViewModels;
 using Windows.System;
 
 namespace alteNor.Views
@@ -118,7 +115,7 @@ namespace alteNor.Views
                         if (reminderLocal.HasValue)
                             _deadlineReminders.ScheduleOrUpdate(existing, caseTitle);
                         else
-                            _deadlineReminders.Cancel(existing.Id.ToString());
+                            _deadlineReminders.CancelForDeadline(existing.Id);
                     }
                     _editingDeadlineId = null;
                     AddDeadlineText.Text = S.AddDeadline;

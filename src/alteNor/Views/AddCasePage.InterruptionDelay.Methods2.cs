@@ -11,14 +11,10 @@ using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Input;
 using Microsoft.UI.Xaml.Media;
 using Microsoft.UI.Xaml.Navigation;
-using alteNor.Authentication;
 using alteNor.Helpers;
 using alteNor.Localization;
 using alteNor.Models;
 using alteNor.Notifications;
-using alteNor.Security;
-using alteNor.Services;
-using alteNor.ViewModels;
 using Windows.ApplicationModel.DataTransfer;
 using Windows.Storage;
 using Windows.Storage.Pickers;
@@ -40,8 +36,8 @@ namespace alteNor.Views
                 int[] selectedIds = _selectedDeadlineIds.ToArray();
                 foreach (int deadlineId in selectedIds)
                 {
-                    _deadlineReminders.Cancel(deadlineId.ToString());
-                    await _repo.DeleteDeadlineAsync(deadlineId);
+                    _deadlineReminders.CancelForDeadline(deadlineId);
+                    await _repo.RemoveDeadlineAsync(deadlineId);
                 }
 
                 _deadlines = await _repo.GetDeadlinesAsync(_id);

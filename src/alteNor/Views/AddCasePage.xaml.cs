@@ -5,7 +5,6 @@ using Microsoft.UI.Xaml.Media;
 using Microsoft.UI.Xaml.Navigation;
 using Microsoft.UI.Xaml.Shapes;
 using Microsoft.Web.WebView2.Core;
-using alteNor.Composition.Hosts;
 using alteNor.Data;
 using alteNor.Helpers;
 using alteNor.Localization;

@@ -130,11 +130,19 @@ public sealed partial class AddCasePage : Page
         {
             listView.ItemsSource = allClients
                 .Where(c => string.IsNullOrWhiteSpace(filter) ||
-                            c.Name.Contains(filter, StringComparison.OrdinalIgnoreCase) ||
-                            (c.IdText ?? "").Contains(filter, StringComparison.OrdinalIgnoreCase) ||
+                            c.FullName.Contains(filter, StringComparison.OrdinalIgnoreCase) ||
+                            (c.DocumentNumber ?? "").Contains(filter, StringComparison.OrdinalIgnoreCase) ||
                             (c.Email ?? "").Contains(filter, StringComparison.OrdinalIgnoreCase) ||
-                            (c.Phone ?? "").Contains(filter, StringComparison.OrdinalIgnoreCase))
+                            (c.PhoneNumber ?? "").Contains(filter, StringComparison.OrdinalIgnoreCase))
+                .Select(ClientCheckBox)
                 .ToList();
+        }
+        CheckBox ClientCheckBox(Client c)
+        {
+            var cb = new CheckBox { Content = c.FullNameWithPhone, IsChecked = checkedIds.Contains(c.Id) };
+            cb.Checked += (_, _) => checkedIds.Add(c.Id);
+            cb.Unchecked += (_, _) => checkedIds.Remove(c.Id);
+            return cb;
         }
         Rebuild(null);
 

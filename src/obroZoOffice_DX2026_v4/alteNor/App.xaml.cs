@@ -126,13 +126,13 @@ public partial class App : Application
     private void OnDomainUnhandledException(object sender, System.UnhandledExceptionEventArgs e)
     {
         if (e.ExceptionObject is Exception ex)
-            CrashReportService.SendAsync(CrashReportService.Build(ex, level: "fatal"));
+            CrashReportService.SendAsync(CrashReportService.Build(ex, severity: "fatal"));
     }
 
     private void OnUnobservedTaskException(object? sender, UnobservedTaskExceptionEventArgs e)
     {
         e.SetObserved();
-        CrashReportService.SendAsync(CrashReportService.Build(e.Exception, level: "error"));
+        CrashReportService.SendAsync(CrashReportService.Build(e.Exception, severity: "error"));
     }
 
     // Dupla kivétel ellen védett: csak egy crash-dialog/küldés fut egyszerre.
@@ -143,7 +143,7 @@ public partial class App : Application
         if (System.Threading.Interlocked.CompareExchange(ref _handlingCrash, 1, 0) != 0)
             return;
 
-        var report = CrashReportService.Build(ex, level: "fatal");
+        var report = CrashReportService.Build(ex, severity: "fatal");
 
         // A dialog a főablak XamlRoot-jára kerül. Ha nincs ablak,
         // a crash-dialog nem mutatható, közvetlenül küldünk.

@@ -1,4 +1,4 @@
-using LocalData;
+using static alteNor.Helpers.LocalData;
 using alteNor.Data;
 using alteNor.Models;
 using System;

@@ -2,7 +2,6 @@ using Microsoft.Data.Sqlite;
 using alteNor.Data;
 using alteNor.Helpers;
 using alteNor.Models;
-using alteNor.Services;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using System;

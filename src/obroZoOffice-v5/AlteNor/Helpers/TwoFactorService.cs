@@ -164,13 +164,13 @@ namespace alteNor.Helpers
         //  Helpers
         // -------------------------------------------------------------
 
-        private static async Task<string> SafeReadAsync(HttpResponseMessage resp)
+        internal static async Task<string> SafeReadAsync(HttpResponseMessage resp)
         {
             try { return await resp.Content.ReadAsStringAsync(); }
             catch { return string.Empty; }
         }
 
-        private static string? ExtractMessage(string body)
+        internal static string? ExtractMessage(string body)
         {
             if (string.IsNullOrWhiteSpace(body)) return null;
             try

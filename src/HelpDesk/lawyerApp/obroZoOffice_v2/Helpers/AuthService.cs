@@ -54,7 +54,7 @@ internal sealed class AuthService
 
             return LoginResult.TwoFactor(
                 challengeId!, email,
-                deliveryEmail: string.Equals(delivery, "email", StringComparison.OrdinalIgnoreCase),
+                emailDelivery: string.Equals(delivery, "email", StringComparison.OrdinalIgnoreCase),
                 emailHint: emailHint);
         }
 
@@ -123,7 +123,7 @@ internal sealed class AuthService
             lastName: data.LastName ?? data.User?.LastName,
             email: data.Email ?? data.User?.Email ?? fallbackEmail,
             pqcPublicKey: topLevelPublicKey,
-            encryption: encryption);
+            encryptionInfo: encryption);
     }
 
     private static async Task<T?> TryReadAsync<T>(HttpResponseMessage response) where T : class

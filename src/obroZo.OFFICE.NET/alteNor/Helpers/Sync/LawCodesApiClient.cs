@@ -6,7 +6,6 @@ using System.Net.Http.Json;
 using System.Text.Json;
 using System.Threading.Tasks;
 using alteNor.Models;
-using alteNor.Security;
 
 namespace alteNor.Helpers
 {

@@ -1,0 +1,8 @@
+namespace alteNor.Helpers;
+
+internal sealed class AiAssistantHistoryEncryptionService : FieldEncryptionServiceBase
+{
+    public AiAssistantHistoryEncryptionService(EncryptionKeyService keyService) : base(keyService)
+    {
+    }
+}

@@ -1,0 +1,94 @@
+using System.Runtime.CompilerServices;
+using alteNor;
+using alteNor.Helpers;
+using ApiServer;
+using HarmonyLib;
+using Microsoft.AspNetCore.Builder;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace alteNor.Tests;
+
+/// <summary>
+/// One replacement API server (stubs/ApiServer) in this process on a free loopback port, a private app data
+/// folder, and the app's ApiClient pointed at the server before it is first used.
+/// </summary>
+public sealed class ServerFixture : IDisposable
+{
+    public static readonly string DataDir = Path.Combine(Path.GetTempPath(), "alteNor-tests-" + Guid.NewGuid().ToString("N"));
+    public const string Email = "lawyer@example.com";
+    public const string Password = "ChangeMe-2026";
+
+    public WebApplication Server { get; }
+    public Store Store => Server.Services.GetService(typeof(Store)) as Store ?? throw new InvalidOperationException();
+    public ReferenceData Reference => (ReferenceData)Server.Services.GetService(typeof(ReferenceData))!;
+    public Lawyer Lawyer => Store.FindByCredentials(Email, Password)!;
+
+    public ServerFixture()
+    {
+        Directory.CreateDirectory(DataDir);
+        Server = ApiServerApp.Build(new[] { "--Port=0", $"--Lawyer:PrivateKeyFile={Path.Combine(DataDir, "key.pem")}" });
+        Server.StartAsync().GetAwaiter().GetResult();
+        Environment.SetEnvironmentVariable("MYLAWOFFICE_API_BASE_URL", Server.Urls.First() + "/");
+        CredentialLockerStandIn.Install();
+    }
+
+    /// <summary>Signs in as the program does after LoginPage: token kept, server key loaded, private key imported.</summary>
+    internal async Task<LoginResult> SignInAsync(bool importPrivateKey = true)
+    {
+        var result = await new AuthService(ApiClient.AnonymousHttp).LoginAsync(Email, Lawyer.Password);
+        Assert.True(result.Success, result.Error);
+        SecureSessionStore.SaveToken(result.Token!);
+        ApiClient.SetBearer(result.Token!);
+        App.EncryptionKeyService.ClearAllStoredPrivateKeys();
+        App.EncryptionKeyService.LoadServerInfoAlways(result.EncryptionInfo!);
+        if (importPrivateKey)
+            Assert.True(App.EncryptionKeyService.ImportFromPem(Lawyer.PrivateKeyPem).Success);
+        return result;
+    }
+
+    public static string NewDatabasePath() => Path.Combine(DataDir, Guid.NewGuid().ToString("N") + ".db");
+
+    public void Dispose() => Server.StopAsync().GetAwaiter().GetResult();
+}
+
+[CollectionDefinition("server")]
+public sealed class ServerCollection : ICollectionFixture<ServerFixture>
+{
+}
+
+/// <summary>
+/// Stand-in for the Windows Credential Locker (PasswordVault), which does not exist off Windows: the app's
+/// token and private-key storage methods keep their values in memory during the tests.
+/// </summary>
+internal static class CredentialLockerStandIn
+{
+    private static readonly Dictionary<string, string> Values = new();
+    private static bool _installed;
+
+    [ModuleInitializer]
+    internal static void SetDataFolder() =>
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", ServerFixture.DataDir);
+
+    public static void Install()
+    {
+        if (_installed) return;
+        _installed = true;
+        var harmony = new Harmony("alteNor.Tests.CredentialLocker");
+        Patch(harmony, typeof(SecureSessionStore), "SaveToken", nameof(SaveToken));
+        Patch(harmony, typeof(SecureSessionStore), "GetToken", nameof(GetToken));
+        Patch(harmony, typeof(EncryptionKeyService), "SavePrivateKeySecure", nameof(SavePrivateKey));
+        Patch(harmony, typeof(EncryptionKeyService), "LoadPrivateKeySecure", nameof(LoadPrivateKey));
+        Patch(harmony, typeof(EncryptionKeyService), "ClearAllStoredPrivateKeys", nameof(ClearPrivateKeys));
+    }
+
+    private static void Patch(Harmony harmony, Type type, string method, string replacement) =>
+        harmony.Patch(AccessTools.Method(type, method), prefix: new HarmonyMethod(typeof(CredentialLockerStandIn), replacement));
+
+    private static bool SaveToken(string token) { Values["token"] = token; return false; }
+    private static bool GetToken(ref string? __result) { __result = Values.GetValueOrDefault("token"); return false; }
+    private static bool SavePrivateKey(string pem) { Values["private_key"] = pem; return false; }
+    private static bool LoadPrivateKey(ref string? __result) { __result = Values.GetValueOrDefault("private_key"); return false; }
+    private static bool ClearPrivateKeys() { Values.Remove("private_key"); return false; }
+}
