@@ -116,8 +116,9 @@ public static class ApiServerApp
         {
             var body = await BodyAsync(req);
             var lawyer = store.FindByCredentials((string?)body["email"], (string?)body["password"]);
+            // Not 401: the client keeps 401 for an unknown token and signs out on it.
             if (lawyer is null)
-                return Results.Json(new { message = "Invalid email or password." }, statusCode: StatusCodes.Status401Unauthorized);
+                return Refused("Invalid email or password.");
             if (lawyer.TotpSecret is not null)
                 return Results.Json(new { status = "two_factor_required", challenge_id = store.IssueChallenge(lawyer), delivery = "totp" });
             return Results.Json(SignedIn(store, lawyer));

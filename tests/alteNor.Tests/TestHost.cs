@@ -23,7 +23,7 @@ public sealed class ServerFixture : IDisposable
     public WebApplication Server { get; }
     public Store Store => Server.Services.GetService(typeof(Store)) as Store ?? throw new InvalidOperationException();
     public ReferenceData Reference => (ReferenceData)Server.Services.GetService(typeof(ReferenceData))!;
-    public Lawyer Lawyer => Store.FindByCredentials(Email, Password)!;
+    public Lawyer Lawyer { get; }
 
     public ServerFixture()
     {
@@ -31,6 +31,7 @@ public sealed class ServerFixture : IDisposable
         Server = ApiServerApp.Build(new[] { "--Port=0", $"--Lawyer:PrivateKeyFile={Path.Combine(DataDir, "key.pem")}" });
         Server.StartAsync().GetAwaiter().GetResult();
         Environment.SetEnvironmentVariable("MYLAWOFFICE_API_BASE_URL", Server.Urls.First() + "/");
+        Lawyer = Store.FindByCredentials(Email, Password)!;
         CredentialLockerStandIn.Install();
     }
 
@@ -81,6 +82,10 @@ internal static class CredentialLockerStandIn
         Patch(harmony, typeof(EncryptionKeyService), "SavePrivateKeySecure", nameof(SavePrivateKey));
         Patch(harmony, typeof(EncryptionKeyService), "LoadPrivateKeySecure", nameof(LoadPrivateKey));
         Patch(harmony, typeof(EncryptionKeyService), "ClearAllStoredPrivateKeys", nameof(ClearPrivateKeys));
+        Patch(harmony, typeof(UserDatabase), "GetCachedEmail", nameof(GetCachedEmail));
+        // A Windows Runtime call that failed here leaves a module whose finalizer would end the test process.
+        harmony.Patch(AccessTools.Method(AccessTools.TypeByName("WinRT.WinRTModule"), "Finalize"),
+            prefix: new HarmonyMethod(typeof(CredentialLockerStandIn), nameof(Skip)));
     }
 
     private static void Patch(Harmony harmony, Type type, string method, string replacement) =>
@@ -91,4 +96,6 @@ internal static class CredentialLockerStandIn
     private static bool SavePrivateKey(string pem) { Values["private_key"] = pem; return false; }
     private static bool LoadPrivateKey(ref string? __result) { __result = Values.GetValueOrDefault("private_key"); return false; }
     private static bool ClearPrivateKeys() { Values.Remove("private_key"); return false; }
+    private static bool GetCachedEmail(ref string? __result) { __result = null; return false; }
+    private static bool Skip() => false;
 }

@@ -1,0 +1,75 @@
+using alteNor.Data;
+using alteNor.Helpers;
+using alteNor.Models;
+using Xunit;
+
+namespace alteNor.Tests;
+
+[Collection("server")]
+public class ClientsTests
+{
+    private readonly ServerFixture _server;
+
+    public ClientsTests(ServerFixture server) => _server = server;
+
+    private static async Task<ClientsRepository> FreshDeviceAsync()
+    {
+        LocalData.LocalSettings.Values.Remove("clients_last_sync_server");
+        var repo = new ClientsRepository(ServerFixture.NewDatabasePath());
+        await repo.InitializeAsync();
+        return repo;
+    }
+
+    [Fact]
+    public async Task ClientAddedOnOneDeviceArrivesDecryptedOnAnotherAndItsDeletionFollows()
+    {
+        await _server.SignInAsync();
+        var office = await FreshDeviceAsync();
+        int id = await office.InsertAsync(new Client
+        {
+            FirstName = "Ελένη", LastName = "Κωνσταντίνου", PhoneNumber = "6901234567", VatNumber = "123456789",
+            DateOfBirth = new DateTimeOffset(1980, 5, 17, 0, 0, 0, TimeSpan.Zero)
+        });
+        var uid = (await office.GetByIdAsync(id))!.Uid;
+
+        await ClientsSyncService.SyncNowAsync(office);
+
+        Assert.Empty(await office.GetUnsyncedAsync());
+        var row = _server.Lawyer.Rows["clients"][uid];
+        Assert.NotEqual("Ελένη", (string?)row["encrypted_first_name"]);
+        Assert.True(FieldEncryptionServiceBase.IsLikelyEncrypted((string)row["encrypted_phone_number"]!));
+
+        var laptop = await FreshDeviceAsync();
+        await ClientsSyncService.SyncNowAsync(laptop);
+        var arrived = Assert.Single(await laptop.SearchAsync("κωνσταντινου"));
+        Assert.Equal(("Ελένη", "6901234567", "123456789"), (arrived.FirstName, arrived.PhoneNumber, arrived.VatNumber));
+        Assert.Equal(uid, arrived.Uid);
+
+        await laptop.DeleteAsync(arrived.Id);
+        Assert.Empty(await laptop.SearchAsync("Ελένη"));
+        await ClientsSyncService.SyncNowAsync(laptop);
+        Assert.NotNull(_server.Lawyer.Rows["clients"][uid]["deleted_at"]);
+
+        LocalData.LocalSettings.Values.Remove("clients_last_sync_server");
+        await ClientsSyncService.SyncNowAsync(office);
+        Assert.Empty(await office.SearchAsync("Ελένη"));
+    }
+
+    [Fact]
+    public async Task ClientsAreNotSentWithoutTheServerPublicKey()
+    {
+        await _server.SignInAsync();
+        App.EncryptionKeyService.ClearInMemoryCache();
+        try
+        {
+            var repo = await FreshDeviceAsync();
+            int id = await repo.InsertAsync(new Client { FirstName = "Πέτρος", LastName = "Αλεξίου" });
+            await ClientsSyncService.SyncNowAsync(repo);
+            Assert.Contains(await repo.GetUnsyncedAsync(), c => c.Id == id);
+        }
+        finally
+        {
+            await _server.SignInAsync();
+        }
+    }
+}
