@@ -14,7 +14,7 @@ public class ClientsTests
 
     private static async Task<ClientsRepository> FreshDeviceAsync()
     {
-        LocalData.LocalSettings.Values.Remove("clients_last_sync_server");
+        ServerFixture.ForgetSyncCursors();
         var repo = new ClientsRepository(ServerFixture.NewDatabasePath());
         await repo.InitializeAsync();
         return repo;
@@ -50,7 +50,7 @@ public class ClientsTests
         await ClientsSyncService.SyncNowAsync(laptop);
         Assert.NotNull(_server.Lawyer.Rows["clients"][uid]["deleted_at"]);
 
-        LocalData.LocalSettings.Values.Remove("clients_last_sync_server");
+        ServerFixture.ForgetSyncCursors();
         await ClientsSyncService.SyncNowAsync(office);
         Assert.Empty(await office.SearchAsync("Ελένη"));
     }

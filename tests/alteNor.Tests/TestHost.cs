@@ -51,6 +51,13 @@ public sealed class ServerFixture : IDisposable
 
     public static string NewDatabasePath() => Path.Combine(DataDir, Guid.NewGuid().ToString("N") + ".db");
 
+    /// <summary>A new device pulls everything: the sync cursors of every entity are forgotten.</summary>
+    public static void ForgetSyncCursors()
+    {
+        foreach (var entity in new[] { "clients", "cases", "notes", "deadlines", "case_files", "calendar_events", "samples", "ai_conversations", "ai_messages" })
+            LocalData.LocalSettings.Values.Remove(entity + "_last_sync_server");
+    }
+
     public void Dispose() => Server.StopAsync().GetAwaiter().GetResult();
 }
 
