@@ -20,19 +20,35 @@ public sealed class ServerFixture : IDisposable
     public const string Email = "lawyer@example.com";
     public const string Password = "ChangeMe-2026";
 
-    public WebApplication Server { get; }
+    public WebApplication Server { get; private set; }
     public Store Store => Server.Services.GetService(typeof(Store)) as Store ?? throw new InvalidOperationException();
     public ReferenceData Reference => (ReferenceData)Server.Services.GetService(typeof(ReferenceData))!;
-    public Lawyer Lawyer { get; }
+    public Lawyer Lawyer { get; private set; }
 
     public ServerFixture()
     {
         Directory.CreateDirectory(DataDir);
-        Server = ApiServerApp.Build(new[] { "--Port=0", $"--Lawyer:PrivateKeyFile={Path.Combine(DataDir, "key.pem")}" });
-        Server.StartAsync().GetAwaiter().GetResult();
+        (Server, Lawyer) = Start(0);
         Environment.SetEnvironmentVariable("MYLAWOFFICE_API_BASE_URL", Server.Urls.First() + "/");
-        Lawyer = Store.FindByCredentials(Email, Password)!;
         CredentialLockerStandIn.Install();
+    }
+
+    private static (WebApplication, Lawyer) Start(int port)
+    {
+        var server = ApiServerApp.Build(new[] { $"--Port={port}", $"--Lawyer:PrivateKeyFile={Path.Combine(DataDir, "key.pem")}" });
+        server.StartAsync().GetAwaiter().GetResult();
+        var store = (Store)server.Services.GetService(typeof(Store))!;
+        return (server, store.FindByCredentials(Email, Password)!);
+    }
+
+    /// <summary>The office's server goes down; <paramref name="whileDown"/> runs; a new server starts on the same port.</summary>
+    public async Task RestartAsync(Func<Task> whileDown)
+    {
+        var port = new Uri(Server.Urls.First()).Port;
+        await Server.StopAsync();
+        await Server.DisposeAsync();
+        await whileDown();
+        (Server, Lawyer) = Start(port);
     }
 
     /// <summary>Signs in as the program does after LoginPage: token kept, server key loaded, private key imported.</summary>
