@@ -12,24 +12,11 @@ public class CalendarTests
 
     public CalendarTests(ServerFixture server) => _server = server;
 
-    private static async Task<(ClientsRepository Clients, CasesRepository Cases, CalendarEventsRepository Events)> NewDeviceAsync()
-    {
-        ServerFixture.ForgetSyncCursors();
-        var db = ServerFixture.NewDatabasePath();
-        var clients = new ClientsRepository(db);
-        await clients.InitializeAsync();
-        var cases = new CasesRepository(db);
-        await cases.InitializeAsync();
-        var events = new CalendarEventsRepository(db);
-        await events.InitializeAsync();
-        return (clients, cases, events);
-    }
-
     [Fact]
     public async Task EventWithTwoClientsSyncsAndItsDeletionRemovesItEverywhere()
     {
         await _server.SignInAsync();
-        var office = await NewDeviceAsync();
+        var office = await ServerFixture.NewDeviceAsync();
         int anna = await office.Clients.InsertAsync(new Client { FirstName = "Άννα", LastName = "Μαρκου" });
         int petros = await office.Clients.InsertAsync(new Client { FirstName = "Πέτρος", LastName = "Δήμου" });
         await ClientsSyncService.SyncNowAsync(office.Clients);
@@ -42,41 +29,41 @@ public class CalendarTests
             OwnerEmail = ServerFixture.Email, StartUtc = start.ToUniversalTime(), EndUtc = start.AddHours(1).ToUniversalTime(),
             UpdatedAt = DateTimeOffset.UtcNow, ReminderMinutes = 30
         };
-        await office.Events.UpsertAsync(ev);
-        await office.Events.SetEventClientsAsync(ev.RemoteKey, new[] { anna, petros });
-        await CalendarApiClient.SyncNowAsync(office.Events, ServerFixture.Email);
-        Assert.Empty(await office.Events.GetUnsyncedAsync(ServerFixture.Email));
+        await office.Calendar.UpsertAsync(ev);
+        await office.Calendar.SetEventClientsAsync(ev.RemoteKey, new[] { anna, petros });
+        await CalendarApiClient.SyncNowAsync(office.Calendar, ServerFixture.Email);
+        Assert.Empty(await office.Calendar.GetUnsyncedAsync(ServerFixture.Email));
         Assert.NotEqual("Γραφείο", (string?)_server.Lawyer.Rows["calendar_events"][ev.RemoteKey]["description"]);
 
-        var laptop = await NewDeviceAsync();
+        var laptop = await ServerFixture.NewDeviceAsync();
         await ClientsSyncService.SyncNowAsync(laptop.Clients);
-        await CalendarApiClient.SyncNowAsync(laptop.Events, ServerFixture.Email);
-        var arrived = Assert.Single(await laptop.Events.GetRangeAsync(start.AddDays(-1), start.AddDays(1), ServerFixture.Email));
+        await CalendarApiClient.SyncNowAsync(laptop.Calendar, ServerFixture.Email);
+        var arrived = Assert.Single(await laptop.Calendar.GetRangeAsync(start.AddDays(-1), start.AddDays(1), ServerFixture.Email));
         Assert.Equal(("Συνάντηση για τη μεσολάβηση", start.UtcDateTime, 30), (arrived.Title, arrived.StartUtc.UtcDateTime, arrived.ReminderMinutes));
-        var names = (await laptop.Events.GetClientsForEventsAsync(new[] { ev.RemoteKey }))[ev.RemoteKey].Select(c => c.FullName);
+        var names = (await laptop.Calendar.GetClientsForEventsAsync(new[] { ev.RemoteKey }))[ev.RemoteKey].Select(c => c.FullName);
         Assert.Equal(new[] { "Δήμου Πέτρος", "Μαρκου Άννα" }, names.OrderBy(n => n));
 
         // CalendarPage.DeleteEvent_Click on the laptop: a tombstone goes to the server, the office loses the event.
-        await laptop.Events.DeleteAsync(ev.RemoteKey);
-        Assert.Single(await laptop.Events.GetDeletedSinceAsync(DateTimeOffset.MinValue, ServerFixture.Email));
-        await CalendarApiClient.SyncNowAsync(laptop.Events, ServerFixture.Email);
-        Assert.Empty(await laptop.Events.GetDeletedSinceAsync(DateTimeOffset.MinValue, ServerFixture.Email));
+        await laptop.Calendar.DeleteAsync(ev.RemoteKey);
+        Assert.Single(await laptop.Calendar.GetDeletedSinceAsync(DateTimeOffset.MinValue, ServerFixture.Email));
+        await CalendarApiClient.SyncNowAsync(laptop.Calendar, ServerFixture.Email);
+        Assert.Empty(await laptop.Calendar.GetDeletedSinceAsync(DateTimeOffset.MinValue, ServerFixture.Email));
         Assert.NotNull(_server.Lawyer.Rows["calendar_events"][ev.RemoteKey]["deleted_at"]);
 
         ServerFixture.ForgetSyncCursors();
-        await CalendarApiClient.SyncNowAsync(office.Events, ServerFixture.Email);
-        Assert.Empty(await office.Events.GetRangeAsync(start.AddDays(-1), start.AddDays(1), ServerFixture.Email));
+        await CalendarApiClient.SyncNowAsync(office.Calendar, ServerFixture.Email);
+        Assert.Empty(await office.Calendar.GetRangeAsync(start.AddDays(-1), start.AddDays(1), ServerFixture.Email));
     }
 
     [Fact]
     public async Task DeletingAHearingEventClearsTheCaseNextHearing()
     {
         await _server.SignInAsync();
-        var office = await NewDeviceAsync();
+        var office = await ServerFixture.NewDeviceAsync();
         int caseId = await office.Cases.InsertAsync(new Case { Title = "Έξωση μισθωτή" });
         var hearingAt = GreekTime.Create(2027, 4, 6, 9, 0, 0);
         var key = Guid.NewGuid().ToString("D");
-        await office.Events.UpsertAsync(new CalendarEvent
+        await office.Calendar.UpsertAsync(new CalendarEvent
         {
             RemoteKey = key, Title = "Έξωση μισθωτή", OwnerEmail = ServerFixture.Email, StartUtc = hearingAt.ToUniversalTime(),
             EndUtc = hearingAt.AddHours(5).ToUniversalTime(), UpdatedAt = DateTimeOffset.UtcNow, IsHearing = true, HearingCourt = "Ειρηνοδικείο Πειραιά"
@@ -84,7 +71,7 @@ public class CalendarTests
         await office.Cases.SaveNextHearingAsync(caseId, hearingAt, "Ειρηνοδικείο Πειραιά", key);
         Assert.Contains(key, await office.Cases.GetNextHearingCalendarEventIdsAsync());
 
-        await office.Events.DeleteAsync(key);
+        await office.Calendar.DeleteAsync(key);
         await office.Cases.ClearNextHearingByCalendarEventIdAsync(key);
 
         var c = (await office.Cases.GetByIdAsync(caseId))!;

@@ -12,19 +12,6 @@ public class CasesTests
 
     public CasesTests(ServerFixture server) => _server = server;
 
-    private sealed record Device(ClientsRepository Clients, CasesRepository Cases, CalendarEventsRepository Calendar);
-
-    private static async Task<Device> NewDeviceAsync()
-    {
-        ServerFixture.ForgetSyncCursors();
-        var db = ServerFixture.NewDatabasePath();
-        var device = new Device(new ClientsRepository(db), new CasesRepository(db), new CalendarEventsRepository(db));
-        await device.Clients.InitializeAsync();
-        await device.Cases.InitializeAsync();
-        await device.Calendar.InitializeAsync();
-        return device;
-    }
-
     /// <summary>The order of AddCasePage's SyncSavedCaseAsync, clients first as the dashboard does.</summary>
     private static async Task SyncAsync(Device d)
     {
@@ -40,7 +27,7 @@ public class CasesTests
     public async Task NewCaseWithClientsNoteDeadlineAndHearingReachesAnotherDevice()
     {
         await _server.SignInAsync();
-        var office = await NewDeviceAsync();
+        var office = await ServerFixture.NewDeviceAsync();
         int anna = await office.Clients.InsertAsync(new Client { FirstName = "Άννα", LastName = "Γεωργίου" });
         int nikos = await office.Clients.InsertAsync(new Client { FirstName = "Νίκος", LastName = "Ιωάννου" });
 
@@ -74,7 +61,7 @@ public class CasesTests
         Assert.Equal(2, serverCase["client_uuids"]!.AsArray().Count);
         Assert.Equal(hearing.RemoteKey, (string?)serverCase["data"]?["calendar_event_uuid"] ?? (string?)serverCase["calendar_event_uuid"]);
 
-        var laptop = await NewDeviceAsync();
+        var laptop = await ServerFixture.NewDeviceAsync();
         await SyncAsync(laptop);
 
         var found = Assert.Single(await laptop.Cases.SearchAsync("διαζυγιο"));
@@ -96,7 +83,7 @@ public class CasesTests
     public async Task CaseFileIsEncryptedOnDiskUploadedAndOpensFromTheDownloadedBlob()
     {
         await _server.SignInAsync();
-        var office = await NewDeviceAsync();
+        var office = await ServerFixture.NewDeviceAsync();
         int caseId = await office.Cases.InsertAsync(new Case { Title = "Μίσθωση καταστήματος" });
         var caseUid = (await office.Cases.GetByIdAsync(caseId))!.Uid;
 
@@ -125,7 +112,7 @@ public class CasesTests
         Assert.Equal(original, opened.Plaintext);
         Assert.Equal("misthotirio.txt", opened.Header.OriginalFileName);
 
-        var laptop = await NewDeviceAsync();
+        var laptop = await ServerFixture.NewDeviceAsync();
         await SyncAsync(laptop);
         var remote = Assert.Single(await laptop.Cases.GetFilesAsync(Assert.Single(await laptop.Cases.SearchAsync("μισθωση")).Id));
         Assert.Equal(("misthotirio.txt", (long)original.Length), (remote.OriginalFileName, remote.FileSize));

@@ -1,5 +1,6 @@
 using System.Runtime.CompilerServices;
 using alteNor;
+using alteNor.Data;
 using alteNor.Helpers;
 using ApiServer;
 using HarmonyLib;
@@ -74,8 +75,22 @@ public sealed class ServerFixture : IDisposable
             LocalData.LocalSettings.Values.Remove(entity + "_last_sync_server");
     }
 
+    /// <summary>A new device's local database, as the dashboard opens it, with no sync cursor yet.</summary>
+    internal static async Task<Device> NewDeviceAsync()
+    {
+        ForgetSyncCursors();
+        var db = NewDatabasePath();
+        var device = new Device(new ClientsRepository(db), new CasesRepository(db), new CalendarEventsRepository(db));
+        await device.Clients.InitializeAsync();
+        await device.Cases.InitializeAsync();
+        await device.Calendar.InitializeAsync();
+        return device;
+    }
+
     public void Dispose() => Server.StopAsync().GetAwaiter().GetResult();
 }
+
+internal sealed record Device(ClientsRepository Clients, CasesRepository Cases, CalendarEventsRepository Calendar);
 
 [CollectionDefinition("server")]
 public sealed class ServerCollection : ICollectionFixture<ServerFixture>
