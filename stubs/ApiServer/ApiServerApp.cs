@@ -66,7 +66,7 @@ public static class ApiServerApp
         MapAccounts(app, store);
         MapSync(app, store);
         MapReference(app, reference);
-        MapAi(app, app.Configuration.GetValue("Ai:QuotaPerLawyer", 100));
+        MapAi(app, store, app.Configuration.GetValue("Ai:QuotaPerLawyer", 100));
 
         app.MapGet("/api/app/version", (IConfiguration config) =>
         {
@@ -402,7 +402,7 @@ public static class ApiServerApp
         "εξουσιοδοτ", "law", "legal", "court", "contract", "lawsuit", "case", "deadline", "article", "lease", "power of attorney",
     };
 
-    private static void MapAi(WebApplication app, int quota)
+    private static void MapAi(WebApplication app, Store store, int quota)
     {
         app.MapPost("/api/ai/generate", async (HttpContext ctx) =>
         {
@@ -412,7 +412,7 @@ public static class ApiServerApp
             var context = (string?)body["context"] ?? "";
             var history = body["history"] as JsonArray ?? new JsonArray();
 
-            lock (lawyer)
+            lock (store.Gate)
             {
                 if (lawyer.AiRequests >= quota)
                     return Results.Json(new { status = "error", code = "QUOTA_EXCEEDED", message = "The AI quota of this account is used up." },
