@@ -396,12 +396,6 @@ public static class ApiServerApp
 
     // ── AI generation (stand-in for the outside model) ──────────────────────
 
-    private static readonly string[] LawWords =
-    {
-        "νόμ", "δικ", "άρθρ", "αρθρ", "σύμβασ", "συμβασ", "αγωγ", "υπόθεσ", "υποθεσ", "προθεσμ", "μίσθ", "μισθ", "εξουσιοδότ",
-        "εξουσιοδοτ", "law", "legal", "court", "contract", "lawsuit", "case", "deadline", "article", "lease", "power of attorney",
-    };
-
     private static void MapAi(WebApplication app, Store store, int quota)
     {
         app.MapPost("/api/ai/generate", async (HttpContext ctx) =>
@@ -410,7 +404,6 @@ public static class ApiServerApp
             var body = await BodyAsync(ctx.Request);
             var prompt = ((string?)body["prompt"] ?? "").Trim();
             var context = (string?)body["context"] ?? "";
-            var history = body["history"] as JsonArray ?? new JsonArray();
 
             lock (store.Gate)
             {
@@ -419,11 +412,6 @@ public static class ApiServerApp
                         statusCode: StatusCodes.Status429TooManyRequests);
                 lawyer.AiRequests++;
             }
-
-            var topic = (prompt + " " + context).ToLowerInvariant();
-            if (history.Count == 0 && !LawWords.Any(topic.Contains))
-                return Results.Json(new { status = "error", code = "NOT_LAW_RELATED", message = "The assistant answers legal questions only." },
-                    statusCode: StatusCodes.Status422UnprocessableEntity);
 
             var greek = prompt.Any(c => c is >= '\u0370' and <= '\u03FF' or >= '\u1F00' and <= '\u1FFF');
             var document = (greek

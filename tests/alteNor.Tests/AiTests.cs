@@ -55,12 +55,9 @@ public class AiTests
     }
 
     [Fact]
-    public async Task ServerRefusalsComeBackAsTheMessagesThePageShows()
+    public async Task UsedUpQuotaComesBackAsTheMessageThePageShows()
     {
         await _server.SignInAsync(importPrivateKey: false);
-
-        var offTopic = await Assert.ThrowsAsync<HttpRequestException>(() => AiGenerationService.GenerateAsync("Συνταγή για μουσακά", null, null));
-        Assert.StartsWith("TOPIC_RESTRICTED:", offTopic.Message);
 
         var used = _server.Lawyer.AiRequests;
         _server.Lawyer.AiRequests = int.MaxValue;

@@ -28,7 +28,9 @@ public class ClientsTests
         int id = await office.InsertAsync(new Client
         {
             FirstName = "Ελένη", LastName = "Κωνσταντίνου", PhoneNumber = "6901234567", VatNumber = "123456789",
-            DateOfBirth = new DateTimeOffset(1980, 5, 17, 0, 0, 0, TimeSpan.Zero)
+            // Dates picked at Greek local midnight, in summer (+03:00) and in winter (+02:00).
+            DateOfBirth = new DateTimeOffset(1987, 4, 9, 0, 0, 0, TimeSpan.FromHours(3)),
+            DocumentIssueDate = new DateTimeOffset(2020, 1, 15, 0, 0, 0, TimeSpan.FromHours(2))
         });
         var uid = (await office.GetByIdAsync(id))!.Uid;
 
@@ -44,6 +46,8 @@ public class ClientsTests
         var arrived = Assert.Single(await laptop.SearchAsync("κωνσταντινου"));
         Assert.Equal(("Ελένη", "6901234567", "123456789"), (arrived.FirstName, arrived.PhoneNumber, arrived.VatNumber));
         Assert.Equal(uid, arrived.Uid);
+        var dates = (await laptop.GetByIdAsync(arrived.Id))!;
+        Assert.Equal((new DateTime(1987, 4, 9), new DateTime(2020, 1, 15)), (dates.DateOfBirth!.Value.Date, dates.DocumentIssueDate!.Value.Date));
 
         await laptop.DeleteAsync(arrived.Id);
         Assert.Empty(await laptop.SearchAsync("Ελένη"));

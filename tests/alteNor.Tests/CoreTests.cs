@@ -67,7 +67,7 @@ public class CoreTests
         var otherLawyer = _server.Store.AddLawyer("other@example.com", "Other-2026", "", "");
         var wrong = keys.ValidatePem(otherLawyer.PrivateKeyPem);
         Assert.False(wrong.Success);
-        Assert.Contains("does not match", wrong.Error);
+        Assert.Equal("KeyMismatch", wrong.Error);
 
         Assert.False(keys.ValidatePem("-----BEGIN ML-KEM-768 PRIVATE KEY-----\nAAAA\n-----END ML-KEM-768 PRIVATE KEY-----").Success);
         Assert.False(keys.ImportFromPem(otherLawyer.PrivateKeyPem).Success);

@@ -1,6 +1,7 @@
 using System.Text.Json.Nodes;
 using alteNor.Helpers;
 using alteNor.Models;
+using HarmonyLib;
 using Xunit;
 
 namespace alteNor.Tests;
@@ -65,7 +66,9 @@ public class ShellTests
         });
         Assert.DoesNotContain(Reports(), r => (string?)r["client_report_id"] == queued.ClientReportId);
 
-        await CrashReportService.FlushPendingAsync(); // as App.OnLaunched does at the next start
+        // The next start reads the settings again from settings.json, then App.OnLaunched flushes the queue.
+        AccessTools.Method(typeof(LocalData.SettingsValuesProxy), "Load").Invoke(LocalData.LocalSettings.Values, null);
+        await CrashReportService.FlushPendingAsync();
         var kept = Assert.Single(Reports(), r => (string?)r["client_report_id"] == queued.ClientReportId);
         Assert.Equal("fatal", (string?)kept["severity"]);
         Assert.Contains("TimeoutException", (string?)kept["error_type"]);

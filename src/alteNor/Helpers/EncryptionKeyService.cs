@@ -415,7 +415,7 @@ namespace alteNor.Helpers
                 byte[] openedSecret = DecapsulateMlKem768(sealedSecret.Ciphertext, privateKey);
                 return CryptographicOperations.FixedTimeEquals(openedSecret, sealedSecret.SharedSecret)
                     ? PrivateKeyImportResult.Ok()
-                    : PrivateKeyImportResult.Fail("The private key does not match this user's public key.");
+                    : PrivateKeyImportResult.Fail("KeyMismatch");
             }
             catch (Exception ex)
             {

@@ -65,7 +65,7 @@ internal static class LocalData
 
         public object? this[string key]
         {
-            get => _cache.TryGetValue(key, out var value) ? value : null;
+            get => TryGetValue(key, out var value) ? value : null;
             set
             {
                 if (value == null)

@@ -346,7 +346,7 @@ namespace alteNor.Helpers
         };
 
         private static string? FormatDate(DateTimeOffset? dt)
-            => dt.HasValue ? dt.Value.UtcDateTime.ToString("yyyy-MM-dd") : null;
+            => dt.HasValue ? dt.Value.ToString("yyyy-MM-dd") : null;
 
         private static string? Truncate(string s)
             => s.Length <= MaxBatchOperations ? s : s[..MaxBatchOperations] + "...";
