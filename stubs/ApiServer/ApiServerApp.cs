@@ -43,6 +43,9 @@ public static class ApiServerApp
         var keyFile = Path.GetFullPath(lawyerConfig["PrivateKeyFile"] ?? "lawyer-private-key.pem");
         File.WriteAllText(keyFile, lawyer.PrivateKeyPem);
         log.LogInformation("Lawyer {Email}: private key written to {File} (import it in the app)", lawyer.Email, keyFile);
+        var seedFile = Path.GetFullPath(lawyerConfig["RecoverySeedFile"] ?? "lawyer-recovery-seed.txt");
+        File.WriteAllText(seedFile, lawyer.RecoverySeed);
+        log.LogInformation("Lawyer {Email}: recovery seed written to {File} (import it in the app)", lawyer.Email, seedFile);
 
         // Bearer tokens on every api/ path but sign-in, version and crash reports.
         app.Use(async (ctx, next) =>

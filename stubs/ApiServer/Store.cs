@@ -1,10 +1,9 @@
 // Replacement for the office API server's storage: lawyers, tokens, 2FA challenges and every lawyer's
 // synced rows, kept in memory while the server runs.
+using System.Buffers.Text;
 using System.Security.Cryptography;
 using System.Text.Json.Nodes;
-using Org.BouncyCastle.Crypto.Generators;
 using Org.BouncyCastle.Crypto.Parameters;
-using Org.BouncyCastle.Security;
 
 namespace ApiServer;
 
@@ -16,6 +15,7 @@ public sealed class Lawyer
     public string LastName { get; set; } = "";
     public required byte[] PublicKey { get; init; }
     public required byte[] PrivateKey { get; init; }
+    public required byte[] Seed { get; init; }
     public string? TotpSecret { get; set; }
     public string? PendingTotpSecret { get; set; }
     public string? PendingSetupToken { get; set; }
@@ -35,6 +35,9 @@ public sealed class Lawyer
         "-----BEGIN ML-KEM-768 PRIVATE KEY-----\n" +
         Convert.ToBase64String(PrivateKey, Base64FormattingOptions.InsertLineBreaks) +
         "\n-----END ML-KEM-768 PRIVATE KEY-----\n";
+
+    /// <summary>The recovery seed line of the recovery kit, which PrivateKeyImportPage accepts too.</summary>
+    public string RecoverySeed => "MLO-MLKEM768-SEED-V2." + Base64Url.EncodeToString(Seed);
 }
 
 public sealed class Store
@@ -49,17 +52,17 @@ public sealed class Store
 
     public Lawyer AddLawyer(string email, string password, string firstName, string lastName)
     {
-        var generator = new MLKemKeyPairGenerator();
-        generator.Init(new MLKemKeyGenerationParameters(new SecureRandom(), MLKemParameters.ml_kem_768));
-        var pair = generator.GenerateKeyPair();
+        var seed = RandomNumberGenerator.GetBytes(64);
+        var privateKey = MLKemPrivateKeyParameters.FromSeed(MLKemParameters.ml_kem_768, seed);
         var lawyer = new Lawyer
         {
             Email = email,
             Password = password,
             FirstName = firstName,
             LastName = lastName,
-            PublicKey = ((MLKemPublicKeyParameters)pair.Public).GetEncoded(),
-            PrivateKey = ((MLKemPrivateKeyParameters)pair.Private).GetEncoded()
+            PublicKey = privateKey.GetPublicKeyEncoded(),
+            PrivateKey = privateKey.GetEncoded(),
+            Seed = seed
         };
         lock (_gate) _lawyers.Add(lawyer);
         return lawyer;

@@ -75,6 +75,25 @@ public class CoreTests
     }
 
     [Fact]
+    public async Task RecoverySeedLineImportsTheKeyThatOpensWhatThePemKeyOpens()
+    {
+        await _server.SignInAsync();
+        var keys = App.EncryptionKeyService;
+        var sealedText = new CaseFieldEncryptionService(keys).Encrypt("Εμπιστευτικό υπόμνημα");
+        keys.ClearAllStoredPrivateKeys();
+
+        var seedLine = File.ReadAllText(Path.Combine(ServerFixture.DataDir, "recovery-seed.txt"));
+        var imported = keys.ImportFromPem(seedLine[..40] + "\r\n" + seedLine[40..]);
+        Assert.True(imported.Success, imported.Error);
+        Assert.Equal(("Εμπιστευτικό υπόμνημα", true), new CaseFieldEncryptionService(keys).TryDecrypt(sealedText));
+
+        var otherLawyer = _server.Store.AddLawyer("seed@example.com", "Other-2026", "", "");
+        var wrong = keys.ImportFromPem(otherLawyer.RecoverySeed);
+        Assert.False(wrong.Success);
+        Assert.Equal("The ML-KEM recovery seed does not match this user's public key.", wrong.Error);
+    }
+
+    [Fact]
     public async Task WorkingDayDeadlineSkipsWeekendsAndGreekHolidays()
     {
         var holidays = new GreekHolidaysRepository(ServerFixture.NewDatabasePath());

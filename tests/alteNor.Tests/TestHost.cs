@@ -36,7 +36,8 @@ public sealed class ServerFixture : IDisposable
 
     private static (WebApplication, Lawyer) Start(int port)
     {
-        var server = ApiServerApp.Build(new[] { $"--Port={port}", $"--Lawyer:PrivateKeyFile={Path.Combine(DataDir, "key.pem")}" });
+        var server = ApiServerApp.Build(new[] { $"--Port={port}", $"--Lawyer:PrivateKeyFile={Path.Combine(DataDir, "key.pem")}",
+            $"--Lawyer:RecoverySeedFile={Path.Combine(DataDir, "recovery-seed.txt")}" });
         server.StartAsync().GetAwaiter().GetResult();
         var store = (Store)server.Services.GetService(typeof(Store))!;
         return (server, store.FindByCredentials(Email, Password)!);
