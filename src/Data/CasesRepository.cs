@@ -163,7 +163,7 @@ WHERE Id = $id;";
             {
                 await using var touch = conn.CreateCommand();
                 touch.CommandText = "UPDATE Cases SET UpdatedAt = $u WHERE Id = $id;";
-                touch.Parameters.AddWithValue("$u", DateTimeOffset.UtcNow.ToString("O"));
+                touch.Parameters.AddWithValue("$u", incoming.UpdatedAt.ToString("O"));
                 touch.Parameters.AddWithValue("$id", caseId);
                 await touch.ExecuteNonQueryAsync();
             }
