@@ -65,7 +65,7 @@ ORDER BY cf.UpdatedAt ASC;";
         using var r = await cmd.ExecuteReaderAsync();
         while (await r.ReadAsync())
         {
-            var created = DateTimeOffset.Parse(r.GetString(5));
+            var created = (!r.IsDBNull(5) && !string.IsNullOrWhiteSpace(r.GetString(5))) ? DateTimeOffset.Parse(r.GetString(5)) : DateTimeOffset.UtcNow;
             list.Add(new CaseFile
             {
                 Id = r.GetInt32(0),
@@ -82,7 +82,7 @@ ORDER BY cf.UpdatedAt ASC;";
                 OriginalFileNameHidden = !r.IsDBNull(11) && r.GetInt32(11) != 0,
                 OriginalFileName = r.IsDBNull(12) ? "" : r.GetString(12),
                 FileSize = r.IsDBNull(13) ? 0L : r.GetInt64(13),
-                UpdatedAt = r.IsDBNull(14) ? created : DateTimeOffset.Parse(r.GetString(14)),
+                UpdatedAt = (r.IsDBNull(14) || string.IsNullOrWhiteSpace(r.GetString(14))) ? created : DateTimeOffset.Parse(r.GetString(14)),
                 DeletedAt = (!r.IsDBNull(15) && !string.IsNullOrWhiteSpace(r.GetString(15))) ? DateTimeOffset.Parse(r.GetString(15)) : null,
                 CaseUid = r.IsDBNull(16) ? "" : r.GetString(16),
                 SortOrder = r.IsDBNull(17) ? 0 : r.GetInt32(17)
