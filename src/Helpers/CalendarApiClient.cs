@@ -53,6 +53,7 @@ namespace alteNor.Helpers
 
             foreach (var e in unsynced)
             {
+                var originalKey = e.RemoteKey;
                 if (string.IsNullOrWhiteSpace(e.RemoteKey) || !Guid.TryParse(e.RemoteKey, out var parsed))
                 {
                     e.RemoteKey = Guid.NewGuid().ToString("D");
@@ -73,7 +74,7 @@ namespace alteNor.Helpers
                     Op = "upsert",
                     Uid = e.RemoteKey,
                     Data = BuildPayload(e, enc),
-                    ClientUuids = NormalizeUuidList(eventClientUuids.TryGetValue(e.RemoteKey, out var cu) ? cu : null)
+                    ClientUuids = NormalizeUuidList(originalKey != null && eventClientUuids.TryGetValue(originalKey, out var cu) ? cu : null)
                 });
             }
 
