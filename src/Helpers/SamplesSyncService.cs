@@ -93,6 +93,8 @@ namespace alteNor.Helpers
 
         private static SampleFieldEncryptionService? _enc;
 
+        private static bool _remoteChangesSkipped;
+
         private static SampleFieldEncryptionService GetEnc() => _enc ??= new SampleFieldEncryptionService(App.EncryptionKeyService);
 
         /// <summary>
@@ -169,6 +171,7 @@ namespace alteNor.Helpers
             }
 
             string? latestServerTime = null;
+            _remoteChangesSkipped = false;
             int offset = 0;
             do
             {
@@ -243,7 +246,7 @@ namespace alteNor.Helpers
             }
             while (offset < ops.Count);
 
-            if (!string.IsNullOrWhiteSpace(latestServerTime))
+            if (!string.IsNullOrWhiteSpace(latestServerTime) && !_remoteChangesSkipped)
             {
                 SaveLastServerSyncCursor(latestServerTime!);
             }
@@ -311,6 +314,7 @@ namespace alteNor.Helpers
         {
             if (!enc.CanDecrypt())
             {
+                _remoteChangesSkipped = true;
                 return;
             }
 
@@ -336,6 +340,7 @@ namespace alteNor.Helpers
                     string msg = $"Decryption failed for sample {uid} fields: {string.Join(", ", failedFields)}";
                     SyncErrorNotifier.Notify("Samples", msg);
                     failed++;
+                    _remoteChangesSkipped = true;
                     continue;
                 }
 
