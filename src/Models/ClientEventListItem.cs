@@ -10,7 +10,7 @@ public sealed class ClientEventListItem
     public CalendarEvent Event { get; set; } = new();
     public string Title => Event.Title;
     public string Description => Event.Description;
-    public string DateText => Event.StartUtc.ToString("dddd, dd MMM yyyy", AppStrings.Culture);
-    public string StartText => $"Start: {Event.StartUtc:HH:mm}";
-    public string EndText => $"End: {Event.EndUtc:HH:mm}";
+    public string DateText => Helpers.GreekTime.ToDateTime(Event.StartUtc).ToString("dddd, dd MMM yyyy", AppStrings.Culture);
+    public string StartText => $"Start: {Helpers.GreekTime.ToDateTime(Event.StartUtc):HH:mm}";
+    public string EndText => $"End: {Helpers.GreekTime.ToDateTime(Event.EndUtc):HH:mm}";
 }
