@@ -23,6 +23,7 @@ namespace alteNor.Views
 
         private CasesRepository? _repo;
         private int _id;
+        private readonly List<string> _tempFiles = new();
 
         public CaseDetailsPage()
         {
@@ -111,6 +112,7 @@ namespace alteNor.Views
                     var decrypted = new FileEncryptionService(App.EncryptionKeyService).Decrypt(await File.ReadAllBytesAsync(f.FilePath));
                     launchPath = Path.Combine(Path.GetTempPath(),
                         Path.GetFileNameWithoutExtension(Path.GetRandomFileName()) + "_" + Path.GetFileName(decrypted.Header.OriginalFileName ?? ""));
+                    _tempFiles.Add(launchPath);
                     await File.WriteAllBytesAsync(launchPath, decrypted.Plaintext);
                     System.Security.Cryptography.CryptographicOperations.ZeroMemory(decrypted.Plaintext);
                 }
@@ -121,6 +123,19 @@ namespace alteNor.Views
             {
                 ShowError(string.Format(S.CannotOpenFile, ex.Message));
             }
+        }
+
+        protected override void OnNavigatedFrom(NavigationEventArgs e)
+        {
+            base.OnNavigatedFrom(e);
+            _tempFiles.RemoveAll(TryDeleteFile);
+        }
+
+        private static bool TryDeleteFile(string path)
+        {
+            try { File.Delete(path); return true; }
+            catch (IOException) { return false; }
+            catch (UnauthorizedAccessException) { return false; }
         }
 
         private void ShowError(string msg)
