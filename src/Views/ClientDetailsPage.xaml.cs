@@ -645,6 +645,14 @@ namespace alteNor.Views
             {
                 if (allDayToggle.IsOn)
                 {
+                    if (endDatePicker.Date.Date < startDatePicker.Date.Date)
+                    {
+                        validationText.Text = S.EndMustBeAfterStart;
+                        validationText.Visibility = Visibility.Visible;
+                        args.Cancel = true;
+                        return;
+                    }
+
                     validationText.Visibility = Visibility.Collapsed;
                     return;
                 }
