@@ -597,6 +597,7 @@ namespace alteNor.Views
             _syncIcon.RenderTransform = rotateTransform;
 
             int angle = 0;
+            _syncAnimationTimer?.Stop();
             _syncAnimationTimer = new DispatcherTimer();
             _syncAnimationTimer.Interval = TimeSpan.FromMilliseconds(50);
             _syncAnimationTimer.Tick += (s, e) =>
