@@ -12,6 +12,7 @@ namespace alteNor.Views
         private alteNor.Data.CalendarEventsRepository? _eventsRepo;
         private alteNor.Data.ClientsRepository? _clientsRepo;
         private string _ownerEmail = "";
+        private bool _initialized;
 
         private System.Collections.Generic.List<alteNor.Models.Case> _allCases = new();
         private System.Collections.Generic.List<alteNor.Models.Prototype> _allPrototypes = new();
@@ -116,12 +117,13 @@ namespace alteNor.Views
             }
 
             await LoadAllAsync();
+            _initialized = true;
         }
 
         protected override async void OnNavigatedTo(Microsoft.UI.Xaml.Navigation.NavigationEventArgs e)
         {
             base.OnNavigatedTo(e);
-            if (_casesRepo != null)
+            if (_initialized)
                 await LoadAllAsync();
         }
 
