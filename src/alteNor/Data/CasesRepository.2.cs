@@ -121,7 +121,7 @@ SET Uid = $uid,
     NextHearingAt = $nha,
     NextHearingCourt = $nhc,
     NextHearingCalendarEventId = $nhce,
-    SyncStatus = 1
+    SyncStatus = CASE WHEN SyncStatus = -1 THEN -1 ELSE 1 END
 WHERE Id = $id;";
         cmd.Parameters.AddWithValue("$uid", cs.Uid);
         cmd.Parameters.AddWithValue("$rid", (object?)cs.RemoteId ?? DBNull.Value);
