@@ -53,6 +53,16 @@ public class CoreTests
         var tampered = Convert.FromBase64String(sealedText);
         tampered[^1] ^= 0xFF;
         Assert.False(enc.TryDecrypt(Convert.ToBase64String(tampered)).success);
+
+        App.EncryptionKeyService.LoadServerInfoAlways(new LawyerEncryptionInfo { PublicKey = "not an ML-KEM-768 key" });
+        try
+        {
+            Assert.ThrowsAny<Exception>(() => enc.Encrypt("Εμπιστευτικό υπόμνημα"));
+        }
+        finally
+        {
+            await _server.SignInAsync();
+        }
     }
 
     [Fact]

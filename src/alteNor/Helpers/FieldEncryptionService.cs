@@ -88,10 +88,6 @@ internal abstract class FieldEncryptionServiceBase
 
             return Convert.ToBase64String(envelope);
         }
-        catch
-        {
-            return plaintext;
-        }
         finally
         {
             if (sharedSecret != null)
