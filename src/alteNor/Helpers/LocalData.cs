@@ -87,7 +87,7 @@ internal static class LocalData
                     value = jsonElement.ValueKind switch
                     {
                         JsonValueKind.String => jsonElement.GetString(),
-                        JsonValueKind.Number => jsonElement.TryGetInt32(out var intValue) ? intValue : jsonElement.GetDouble(),
+                        JsonValueKind.Number => jsonElement.TryGetInt32(out var intValue) ? (object)intValue : jsonElement.GetDouble(),
                         JsonValueKind.True => true,
                         JsonValueKind.False => false,
                         _ => jsonElement.GetRawText()
