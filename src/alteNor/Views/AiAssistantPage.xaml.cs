@@ -486,7 +486,7 @@ public sealed partial class AiAssistantPage : Page
             var genResult = await AiGenerationService.GenerateAsync(sysPrompt, null, promptText, _cts.Token);
             reply = genResult.Document;
 
-            await PersistMessageAsync(convUid, "user", sysPrompt);
+            await PersistMessageAsync(convUid, "user", displayMsg);
             await PersistMessageAsync(convUid, "assistant", reply, genResult.Model, genResult.TokensInput, genResult.TokensOutput);
 
             HideTypingIndicator();
@@ -864,7 +864,7 @@ public sealed partial class AiAssistantPage : Page
         try
         {
             File.WriteAllBytes(tempPath, content);
-            return ExtractImageTextAsync(tempPath).GetAwaiter().GetResult();
+            return Task.Run(() => ExtractImageTextAsync(tempPath)).GetAwaiter().GetResult();
         }
         finally
         {
@@ -992,6 +992,13 @@ public sealed partial class AiAssistantPage : Page
                     }
                     if (i < rtf.Length && rtf[i] == '?') { i++; continue; }
                     if (i < rtf.Length && rtf[i] == ' ') { i++; continue; }
+                    continue;
+                }
+
+                if (rtf[i] == '\'' && i + 2 < rtf.Length && byte.TryParse(rtf.AsSpan(i + 1, 2), System.Globalization.NumberStyles.HexNumber, null, out byte hex))
+                {
+                    if (braceDepth <= 1) sb.Append(System.Text.Encoding.GetEncoding(1253).GetString(new[] { hex }));
+                    i += 3;
                     continue;
                 }
 
