@@ -58,11 +58,15 @@ namespace alteNor.Views
         private const double HourRowHeight = 60.0;
         private const int MaxVisibleEvents = 3;
 
+        private Task _initTask = Task.CompletedTask;
+        private int _weekBuildVersion;
+        private int _monthBuildVersion;
+
         public CalendarPage()
         {
             InitializeComponent();
             ApplyLanguage();
-            _ = InitAsync();
+            _initTask = InitAsync();
         }
 
         private void ApplyLanguage()
@@ -159,7 +163,11 @@ namespace alteNor.Views
             base.OnNavigatedTo(e);
             if (e.Parameter is string p && string.Equals(p, "new", StringComparison.OrdinalIgnoreCase))
             {
-                DispatcherQueue?.TryEnqueue(Microsoft.UI.Dispatching.DispatcherQueuePriority.Low, () => New_Click(this, new RoutedEventArgs()));
+                DispatcherQueue?.TryEnqueue(Microsoft.UI.Dispatching.DispatcherQueuePriority.Low, async () =>
+                {
+                    await Task.WhenAny(_initTask);
+                    New_Click(this, new RoutedEventArgs());
+                });
             }
         }
 
@@ -677,6 +685,7 @@ namespace alteNor.Views
 
     private async Task BuildMonthGridAsync()
         {
+            int version = ++_monthBuildVersion;
             MonthGrid.Children.Clear();
             MonthGrid.RowDefinitions.Clear();
             MonthGrid.ColumnDefinitions.Clear();
@@ -706,12 +715,14 @@ namespace alteNor.Views
             HashSet<string> hearingEventIds = new HashSet<string>(StringComparer.Ordinal);
 
             if (_casesRepo != null) hearingEventIds = await _casesRepo.GetNextHearingCalendarEventIdsAsync();
+            if (version != _monthBuildVersion) return;
 
             if (_eventsRepo != null && !string.IsNullOrWhiteSpace(_email))
             {
                 var startUtc = gridStart.ToUniversalTime();
                 var endUtc = gridEnd.AddDays(1).ToUniversalTime();
                 var events = await _eventsRepo.GetRangeAsync(startUtc, endUtc, _email);
+                if (version != _monthBuildVersion) return;
                 foreach (var ev in events)
                 {
                     var localDate = GreekTime.Convert(ev.StartUtc).Date;
@@ -728,6 +739,7 @@ namespace alteNor.Views
             if (_holidaysRepo != null)
             {
                 var holidays = await _holidaysRepo.GetRangeAsync(gridStart.Date, gridEnd.Date);
+                if (version != _monthBuildVersion) return;
                 foreach (var h in holidays)
                 {
                     for (var d = h.Date.Date; d <= (h.EndDate == default ? h.Date : h.EndDate).Date; d = d.AddDays(1))
@@ -871,6 +883,7 @@ namespace alteNor.Views
 
         private async Task BuildWeekTimeGridAsync()
         {
+            int version = ++_weekBuildVersion;
             WeekTimeGrid.Children.Clear();
             WeekTimeGrid.RowDefinitions.Clear();
             WeekDayHeader.Children.Clear();
@@ -1012,12 +1025,14 @@ namespace alteNor.Views
 
             var hearingEventIds = new HashSet<string>(StringComparer.Ordinal);
             if (_casesRepo != null) hearingEventIds = await _casesRepo.GetNextHearingCalendarEventIdsAsync();
+            if (version != _weekBuildVersion) return;
 
             if (_holidaysRepo != null)
             {
                 var weekFrom = _visibleWeekStart.Date;
                 var weekTo = _visibleWeekStart.AddDays(6).Date;
                 var weekHolidays = await _holidaysRepo.GetRangeAsync(weekFrom, weekTo);
+                if (version != _weekBuildVersion) return;
 
                 var byDay = new Dictionary<int, List<GreekHoliday>>();
                 foreach (var h in weekHolidays)
@@ -1073,6 +1088,7 @@ namespace alteNor.Views
                 var startUtc = _visibleWeekStart.ToUniversalTime();
                 var endUtc = _visibleWeekStart.AddDays(7).ToUniversalTime();
                 var events = await _eventsRepo.GetRangeAsync(startUtc, endUtc, _email);
+                if (version != _weekBuildVersion) return;
 
                 var layout = ComputeWeekEventLayout(events);
                 var clusterGrids = new Dictionary<(int col, double clusterStart, double clusterEnd), Grid>();
