@@ -90,8 +90,9 @@ public sealed partial class CasesPage : Page
     private async Task InitAsync()
     {
         var dbPath = UserDatabase.GetPath();
-        _repo = new CasesRepository(dbPath);
-        await _repo.InitializeAsync();
+        var repo = new CasesRepository(dbPath);
+        await repo.InitializeAsync();
+        _repo = repo;
         await ReloadLocalAsync();
     }
 
