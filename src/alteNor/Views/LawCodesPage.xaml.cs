@@ -47,8 +47,9 @@ public sealed partial class LawCodesPage : Page
     private async Task InitAsync()
     {
         var dbPath = Helpers.UserDatabase.GetPath();
-        _repo = new LawCodesRepository(dbPath);
-        await _repo.InitializeAsync();
+        var repo = new LawCodesRepository(dbPath);
+        await repo.InitializeAsync();
+        _repo = repo;
         await ReloadLocalAsync();
     }
 
