@@ -60,6 +60,24 @@ public class ClientsTests
     }
 
     [Fact]
+    public async Task ClientsPulledBeforeThePrivateKeyIsImportedArriveOnceItIs()
+    {
+        await _server.SignInAsync();
+        var office = await FreshDeviceAsync();
+        await office.InsertAsync(new Client { FirstName = "Μαρία", LastName = "Παππά" });
+        await ClientsSyncService.SyncNowAsync(office);
+
+        await _server.SignInAsync(importPrivateKey: false);
+        var laptop = await FreshDeviceAsync();
+        await ClientsSyncService.SyncNowAsync(laptop);
+        Assert.Empty(await laptop.SearchAsync("Παππά"));
+
+        Assert.True(App.EncryptionKeyService.ImportFromPem(_server.Lawyer.PrivateKeyPem).Success);
+        await ClientsSyncService.SyncNowAsync(laptop);
+        Assert.Single(await laptop.SearchAsync("Παππά"));
+    }
+
+    [Fact]
     public async Task ClientsAreNotSentWithoutTheServerPublicKey()
     {
         await _server.SignInAsync();

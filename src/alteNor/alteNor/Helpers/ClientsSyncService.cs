@@ -32,6 +32,7 @@ namespace alteNor.Helpers
         };
 
         private static ClientFieldEncryptionService? _enc;
+        private static bool _remoteChangesSkipped;
 
         private static ClientFieldEncryptionService GetEnc()
             => _enc ??= new ClientFieldEncryptionService(App.EncryptionKeyService);
@@ -48,6 +49,7 @@ namespace alteNor.Helpers
 
             // P0.1 – Server είναι source of truth για cursor / since.
             var serverSince = LoadLastServerSyncCursor();
+            _remoteChangesSkipped = false;
 
             // ── PHASE 1: PUSH ─────────────────────────────────────────────────
             var unsynced = await repo.GetUnsyncedAsync().ConfigureAwait(false);
@@ -144,7 +146,7 @@ namespace alteNor.Helpers
 
             // ── PHASE 3: Update Server Cursor ─────────────────────────────────
             // P0.1: server_time είναι canonical cursor. Αποθήκευσε το για επόμενο push/pull call.
-            if (!string.IsNullOrWhiteSpace(latestServerTime))
+            if (!string.IsNullOrWhiteSpace(latestServerTime) && !_remoteChangesSkipped)
                 SaveLastServerSyncCursor(latestServerTime);
         }
 
@@ -199,7 +201,11 @@ namespace alteNor.Helpers
         private static async Task ApplyRemoteChangesAsync(
             ClientsRepository repo, ClientFieldEncryptionService enc, List<RemoteClientDto> remote)
         {
-            if (!enc.CanDecrypt()) return;
+            if (!enc.CanDecrypt())
+            {
+                _remoteChangesSkipped = true;
+                return;
+            }
 
             var applied = 0;
             var failed = 0;
@@ -252,6 +258,7 @@ namespace alteNor.Helpers
                     var msg = $"Decryption failed for client {uid} fields: {string.Join(", ", failedFields)}";
                     SyncErrorNotifier.Notify("Clients", msg);
                     failed++;
+                    _remoteChangesSkipped = true;
                     continue;
                 }
 
