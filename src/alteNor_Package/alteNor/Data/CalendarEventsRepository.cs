@@ -70,6 +70,10 @@ CREATE INDEX IF NOT EXISTS IX_CalendarEventTombstones_UpdatedAt ON CalendarEvent
 await EnsureColumnAsync(c, "CalendarEvents", "RemoteId", "RemoteId INTEGER NULL");
 await EnsureColumnAsync(c, "CalendarEvents", "ReminderMinutes", "ReminderMinutes INTEGER NOT NULL DEFAULT -1");
 await EnsureColumnAsync(c, "CalendarEvents", "UpdatedAt", "UpdatedAt TEXT NOT NULL DEFAULT ''");
+var fillUpdatedCmd = c.CreateCommand();
+fillUpdatedCmd.CommandText = "UPDATE CalendarEvents SET UpdatedAt = $min WHERE UpdatedAt = '';";
+fillUpdatedCmd.Parameters.AddWithValue("$min", DateTimeOffset.MinValue.ToString("O"));
+await fillUpdatedCmd.ExecuteNonQueryAsync();
 await EnsureColumnAsync(c, "CalendarEvents", "IsHearing", "IsHearing INTEGER NOT NULL DEFAULT 0");
 await EnsureColumnAsync(c, "CalendarEvents", "HearingCaseUid", "HearingCaseUid TEXT NOT NULL DEFAULT ''");
 await EnsureColumnAsync(c, "CalendarEvents", "HearingCourt", "HearingCourt TEXT NOT NULL DEFAULT ''");
