@@ -80,8 +80,8 @@ internal static class CalendarEventDialogs
         TimeSpan startTimeVal, endTimeVal;
         if (isEdit && existing is not null)
         {
-            startDateVal = existing.StartUtc;
-            endDateVal = existing.EndUtc;
+            startDateVal = GreekTime.Convert(existing.StartUtc);
+            endDateVal = GreekTime.Convert(existing.EndUtc);
             startTimeVal = startDateVal.TimeOfDay;
             endTimeVal = endDateVal.TimeOfDay;
         }
@@ -180,7 +180,7 @@ internal static class CalendarEventDialogs
 
         dialog.PrimaryButtonClick += (_, args) =>
         {
-            if (allDayToggle.IsOn)
+            if (allDayToggle.IsOn && endDate.Date.Date >= startDate.Date.Date)
             {
                 validationText.Visibility = Visibility.Collapsed;
                 return;
