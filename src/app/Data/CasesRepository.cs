@@ -46,7 +46,7 @@ ORDER BY cf.SortOrder ASC, cf.CreatedAt DESC;
                 OriginalFileName     = r.IsDBNull(12) ? "" : r.GetString(12),
                 FileSize             = r.IsDBNull(13) ? 0  : r.GetInt64(13),
                 UpdatedAt            = r.IsDBNull(14) ? createdAt : DateTimeOffset.Parse(r.GetString(14)),
-                DeletedAt            = r.IsDBNull(15) ? null : DateTimeOffset.Parse(r.GetString(15)),
+                DeletedAt            = r.IsDBNull(15) || string.IsNullOrWhiteSpace(r.GetString(15)) ? null : DateTimeOffset.Parse(r.GetString(15)),
                 CaseUid              = r.IsDBNull(16) ? "" : r.GetString(16),
                 SortOrder            = r.IsDBNull(17) ? 0  : r.GetInt32(17),
                 SyncStatus           = r.IsDBNull(18) ? 1 : r.GetInt32(18),
