@@ -133,6 +133,13 @@ public sealed partial class AddCasePage : Page
                             (c.IdText ?? "").Contains(filter, StringComparison.OrdinalIgnoreCase) ||
                             (c.Email ?? "").Contains(filter, StringComparison.OrdinalIgnoreCase) ||
                             (c.Phone ?? "").Contains(filter, StringComparison.OrdinalIgnoreCase))
+                .Select(c =>
+                {
+                    var cb = new CheckBox { Content = c.Name, IsChecked = checkedIds.Contains(c.Id) };
+                    cb.Checked += (_, _) => checkedIds.Add(c.Id);
+                    cb.Unchecked += (_, _) => checkedIds.Remove(c.Id);
+                    return cb;
+                })
                 .ToList();
         }
         Rebuild(null);
