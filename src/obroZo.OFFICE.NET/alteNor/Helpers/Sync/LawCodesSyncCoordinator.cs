@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
 using System.Threading;
 using System.Threading.Tasks;
 using alteNor.Data;
@@ -13,6 +15,7 @@ namespace alteNor.Helpers
     internal static class LawCodesSyncCoordinator
     {
         private static readonly SemaphoreSlim Gate = new(1, 1);
+        private static readonly ConcurrentQueue<Func<Task>> PendingCallbacks = new();
 
         private static volatile bool _pending;
         private static volatile bool _isSyncing;
@@ -34,15 +37,21 @@ namespace alteNor.Helpers
 
             if (!await Gate.WaitAsync(0).ConfigureAwait(false))
             {
+                if (onCompleted != null)
+                    PendingCallbacks.Enqueue(onCompleted);
                 _pending = true;
                 return;
             }
+
+            var callbacks = new List<Func<Task>>();
 
             try
             {
                 do
                 {
                     _pending = false;
+                    while (PendingCallbacks.TryDequeue(out var queued))
+                        callbacks.Add(queued);
                     _isSyncing = true;
                     OnSyncStarted?.Invoke();
 
@@ -79,6 +88,12 @@ namespace alteNor.Helpers
             if (onCompleted != null)
             {
                 try { await onCompleted().ConfigureAwait(false); }
+                catch (Exception) { /* never let a UI callback crash sync */ }
+            }
+
+            foreach (var callback in callbacks)
+            {
+                try { await callback().ConfigureAwait(false); }
                 catch (Exception) { /* never let a UI callback crash sync */ }
             }
         }
