@@ -114,8 +114,9 @@ namespace alteNor.Views
         private async Task InitAsync()
         {
             var dbPath = UserDatabase.GetPath();
-            _repo = new ClientsRepository(dbPath);
-            await _repo.InitializeAsync();
+            var repo = new ClientsRepository(dbPath);
+            await repo.InitializeAsync();
+            _repo = repo;
             await ReloadLocalAsync();
         }
 
