@@ -86,8 +86,9 @@ public sealed partial class UsefulPhonesPage : Page
     private async Task InitAsync()
     {
         var usersDir = UserDatabase.GetPath();
-        _repo = new UsefulPhonesRepository(usersDir);
-        await _repo.InitializeAsync();
+        var repo = new UsefulPhonesRepository(usersDir);
+        await repo.InitializeAsync();
+        _repo = repo;
         await ReloadLocalAsync();
     }
 
