@@ -14,6 +14,7 @@ internal static class CasesSyncService
     private const string LastSyncKey  = "cases_last_sync_server";
     private const int    MaxBatchOperations = 500;
     private static CaseFieldEncryptionService? _enc;
+    private static bool _remoteChangesSkipped;
     private static CaseFieldEncryptionService GetEnc() => _enc ??= new CaseFieldEncryptionService(App.EncryptionKeyService);
     private static readonly JsonSerializerOptions JsonOpts = new(JsonSerializerDefaults.General)
     {
@@ -33,6 +34,7 @@ internal static class CasesSyncService
         if (!enc.CanEncrypt()) return;
 
         var lastSyncServer = LoadLastServerSyncCursor();
+        _remoteChangesSkipped = false;
         var unsynced       = await repo.GetUnsyncedAsync().ConfigureAwait(false);
         var casesByUid     = new Dictionary<string, Case>(StringComparer.OrdinalIgnoreCase);
         var operations     = new List<SyncOperation>(unsynced.Count);
@@ -121,7 +123,7 @@ internal static class CasesSyncService
         }
         while (offset < operations.Count);
 
-        if (!string.IsNullOrWhiteSpace(responseServerTime))
+        if (!string.IsNullOrWhiteSpace(responseServerTime) && !_remoteChangesSkipped)
             SaveLastServerSyncCursor(responseServerTime!);
     }
     private static async Task PushSingleUpsertAsync(CasesRepository repo, Case cs, CaseFieldEncryptionService enc)
@@ -171,7 +173,11 @@ internal static class CasesSyncService
 
     private static async Task ApplyRemoteChangesAsync(CasesRepository repo, CaseFieldEncryptionService enc, List<RemoteCaseDto> remote)
     {
-        if (!enc.CanDecrypt()) return;
+        if (!enc.CanDecrypt())
+        {
+            _remoteChangesSkipped = true;
+            return;
+        }
         var applied = 0; var failed = 0;
 
         foreach (var dto in remote)
@@ -197,6 +203,7 @@ internal static class CasesSyncService
                 var msg = $"Decryption failed for case {uid} fields: {string.Join(", ", failedFields)}";
                 SyncErrorNotifier.Notify("Cases", msg);
                 failed++;
+                _remoteChangesSkipped = true;
                 continue;
             }
 
