@@ -28,6 +28,7 @@ namespace alteNor.Helpers
         };
 
         private static CalendarEventFieldEncryptionService? _enc;
+        private static bool _remoteChangesSkipped;
         private static CalendarEventFieldEncryptionService GetEnc() => _enc ??= new(App.EncryptionKeyService);
 
         public static async Task SyncNowAsync(CalendarEventsRepository repo, string ownerEmail)
@@ -42,6 +43,7 @@ namespace alteNor.Helpers
             if (!enc.CanEncrypt()) return;
 
             var since = LoadLastServerSyncCursor();
+            _remoteChangesSkipped = false;
 
             var unsynced = await repo.GetUnsyncedAsync(ownerEmail).ConfigureAwait(false);
 
@@ -176,7 +178,7 @@ namespace alteNor.Helpers
             }
             while (offset < operations.Count);
 
-            if (!string.IsNullOrWhiteSpace(batchServerTime))
+            if (!string.IsNullOrWhiteSpace(batchServerTime) && !_remoteChangesSkipped)
                 SaveLastServerSyncCursor(batchServerTime!);
         }
 
@@ -188,7 +190,11 @@ namespace alteNor.Helpers
             string ownerEmail,
             List<RemoteCalendarEventDto> remote)
         {
-            if (!enc.CanDecrypt()) return;
+            if (!enc.CanDecrypt())
+            {
+                _remoteChangesSkipped = true;
+                return;
+            }
 
             var applied = 0;
             var deleted = 0;
@@ -241,6 +247,7 @@ namespace alteNor.Helpers
 
                     SyncErrorNotifier.Notify("Calendar", failMsg);
                     failed++;
+                    _remoteChangesSkipped = true;
                     continue;
                 }
 
