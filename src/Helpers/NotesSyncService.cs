@@ -43,6 +43,7 @@ namespace alteNor.Helpers
         };
 
         static CaseFieldEncryptionService? _enc;
+        static bool _remoteChangesSkipped;
         static CaseFieldEncryptionService GetEnc() =>
             _enc ??= new CaseFieldEncryptionService(App.EncryptionKeyService);
 
@@ -144,6 +145,7 @@ namespace alteNor.Helpers
             if (!enc.CanEncrypt()) return;
 
             string? since = LoadLastServerSyncCursor();
+            _remoteChangesSkipped = false;
             var unsynced = await repo.GetUnsyncedNotesAsync().ConfigureAwait(false);
             var byUid = new Dictionary<string, CaseNote>(StringComparer.OrdinalIgnoreCase);
             var ops = new List<SyncOperation>(unsynced.Count);
@@ -257,7 +259,7 @@ namespace alteNor.Helpers
             while (skip < ops.Count);
 
             // Only persist cursor when the whole loop completes.
-            if (!string.IsNullOrWhiteSpace(latestServerTime))
+            if (!string.IsNullOrWhiteSpace(latestServerTime) && !_remoteChangesSkipped)
                 SaveLastServerSyncCursor(latestServerTime!);
         }
 
@@ -336,7 +338,11 @@ namespace alteNor.Helpers
 
         static async Task ApplyRemoteChangesAsync(CasesRepository repo, CaseFieldEncryptionService enc, List<RemoteNoteDto> remote)
         {
-            if (!enc.CanDecrypt()) return;
+            if (!enc.CanDecrypt())
+            {
+                _remoteChangesSkipped = true;
+                return;
+            }
 
             int applied = 0, failed = 0;
             foreach (var r in remote)
@@ -350,6 +356,7 @@ namespace alteNor.Helpers
                 if (!ok)
                 {
                     failed++;
+                    _remoteChangesSkipped = true;
                     SyncErrorNotifier.Notify("Notes", $"Decryption failed for note {uid}");
                     continue;
                 }
