@@ -29,6 +29,7 @@ internal static class DeadlinesSyncService
     private const int MaxBatchOperations = 500;
 
     private static CaseFieldEncryptionService? _enc;
+    private static bool _remoteChangesSkipped;
     private static CaseFieldEncryptionService GetEnc() => _enc ??= new CaseFieldEncryptionService(App.EncryptionKeyService);
 
     public static async Task SyncNowAsync(CasesRepository? repo)
@@ -43,6 +44,7 @@ internal static class DeadlinesSyncService
         if (!enc.CanEncrypt()) return;
 
         var since = LoadLastServerSyncCursor();
+        _remoteChangesSkipped = false;
         var unsynced = await repo.GetUnsyncedDeadlinesAsync().ConfigureAwait(false);
         var byUid = new Dictionary<string, CaseDeadline>(StringComparer.OrdinalIgnoreCase);
         var ops = new List<SyncOperation>(unsynced.Count);
@@ -136,7 +138,7 @@ internal static class DeadlinesSyncService
         }
         while (skip < ops.Count);
 
-        if (!string.IsNullOrWhiteSpace(maxServerTime))
+        if (!string.IsNullOrWhiteSpace(maxServerTime) && !_remoteChangesSkipped)
             SaveLastServerSyncCursor(maxServerTime);
     }
 
@@ -204,7 +206,11 @@ internal static class DeadlinesSyncService
 
     private static async Task ApplyRemoteChangesAsync(CasesRepository repo, CaseFieldEncryptionService enc, List<RemoteDeadlineDto> remote)
     {
-        if (!enc.CanDecrypt()) return;
+        if (!enc.CanDecrypt())
+        {
+            _remoteChangesSkipped = true;
+            return;
+        }
         var applied = 0;
         var failed = 0;
 
@@ -219,6 +225,7 @@ internal static class DeadlinesSyncService
             if (!decRes.success)
             {
                 failed++;
+                _remoteChangesSkipped = true;
                 SyncErrorNotifier.Notify("Deadlines", $"Decryption failed for deadline {remoteUid}");
                 continue;
             }
