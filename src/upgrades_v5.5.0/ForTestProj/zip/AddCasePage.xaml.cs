@@ -14,6 +14,15 @@ namespace alteNor.Views;
 
 public sealed partial class AddCasePage : Page
 {
+    private readonly List<string> _decryptedTempFiles = new();
+
+    private void OnUnloadedDeleteTempFiles(object sender, RoutedEventArgs e)
+    {
+        Unloaded -= OnUnloadedDeleteTempFiles;
+        foreach (var p in _decryptedTempFiles) { try { File.Delete(p); } catch { /* ignore */ } }
+        _decryptedTempFiles.Clear();
+    }
+
     private async void OnOpenCaseFile(object sender, RoutedEventArgs e)
     {
         if (sender is not Button btn || btn.Tag is not CaseFile f) return;
@@ -48,6 +57,8 @@ public sealed partial class AddCasePage : Page
                 var name = Path.GetFileNameWithoutExtension(Path.GetRandomFileName())
                            + "_" + Path.GetFileName(decrypted.Header.OriginalFileName ?? "");
                 var tmp = Path.Combine(dir, name);
+                if (_decryptedTempFiles.Count == 0) Unloaded += OnUnloadedDeleteTempFiles;
+                _decryptedTempFiles.Add(tmp);
                 await File.WriteAllBytesAsync(tmp, decrypted.Plaintext);
                 System.Security.Cryptography.CryptographicOperations.ZeroMemory(decrypted.Plaintext);
                 launchPath = tmp;
