@@ -15,7 +15,7 @@ using System.Threading.Tasks;
 namespace alteNor.Helpers
 {
     /// <summary>
-    /// P1.3 – Push/pull offline άλλαγες πελατών με τον server.
+    /// Push/pull offline άλλαγες πελατών με τον server.
     /// Server wire format: <c>api/clients/sync</c>. Cursor = <c>server_time</c> string (ISO8601).
     /// </summary>
     internal static class ClientsSyncService
@@ -47,14 +47,14 @@ namespace alteNor.Helpers
             var enc = GetEnc();
             if (!enc.CanEncrypt()) return; // need cached key to push PII
 
-            // P0.1 – Server είναι source of truth για cursor / since.
+            // Server είναι source of truth για cursor / since.
             var serverSince = LoadLastServerSyncCursor();
             _remoteChangesSkipped = false;
 
             // ── PHASE 1: PUSH ─────────────────────────────────────────────────
             var unsynced = await repo.GetUnsyncedAsync().ConfigureAwait(false);
 
-            // P1.3 – Map uid → client for fast conflict resolution. Cap at batch size by
+            // Map uid → client for fast conflict resolution. Cap at batch size by
             // sending in chunks; ο server επίσης επιβάλλει max 500 ops ανά call.
             var opsByUid = new Dictionary<string, Client>(StringComparer.OrdinalIgnoreCase);
             var operations = new List<SyncOperation>(unsynced.Count);
@@ -145,13 +145,13 @@ namespace alteNor.Helpers
             while (i < operations.Count);
 
             // ── PHASE 3: Update Server Cursor ─────────────────────────────────
-            // P0.1: server_time είναι canonical cursor. Αποθήκευσε το για επόμενο push/pull call.
+            // server_time είναι canonical cursor. Αποθήκευσε το για επόμενο push/pull call.
             if (!string.IsNullOrWhiteSpace(latestServerTime) && !_remoteChangesSkipped)
                 SaveLastServerSyncCursor(latestServerTime);
         }
 
         /// <summary>
-        /// P1.3 – First push μιας offline-created εγγραφής: δημιουργεί UUID + PUT /clients/{uuid}.
+        /// First push μιας offline-created εγγραφής: δημιουργεί UUID + PUT /clients/{uuid}.
         /// Ο server κάνει upsert με το ίδιο uuid.
         /// </summary>
         private static async Task PushSingleUpsertAsync(ClientsRepository repo, Client c, ClientFieldEncryptionService enc)
@@ -197,7 +197,7 @@ namespace alteNor.Helpers
             catch { /* swallow network/format errors → row stays unsynced for retry */ }
         }
 
-        // ── PULL HELPERS (P1.3 canonical envelope) ────────────────────────────
+        // ── PULL HELPERS (canonical envelope) ────────────────────────────
         private static async Task ApplyRemoteChangesAsync(
             ClientsRepository repo, ClientFieldEncryptionService enc, List<RemoteClientDto> remote)
         {
@@ -429,7 +429,7 @@ namespace alteNor.Helpers
             [JsonPropertyName("deleted_at")]                public string? DeletedAt { get; set; }
         }
 
-        // P1.3 wire models — call /api/clients/sync
+        // Wire models — call /api/clients/sync
         private sealed class SyncRequest
         {
             [JsonPropertyName("since")]      public string? Since { get; set; }
