@@ -240,13 +240,13 @@ namespace alteNor.Views
                 if (_casesRepo == null) return;
 
                 var totalBytes = await _casesRepo.GetTotalFileSizeAsync();
-                var percentage = (totalBytes / (double)268435456000L) * 100;
-                var isOverLimit = totalBytes >= 268435456000L;
+                var percentage = (totalBytes / (double)MainWindow.StorageLimitBytes) * 100;
+                var isOverLimit = totalBytes >= MainWindow.StorageLimitBytes;
 
                 DispatcherQueue.TryEnqueue(() =>
                 {
                     var usedFormatted = CaseFile.FormatFileSize(totalBytes);
-                    var totalFormatted = CaseFile.FormatFileSize(268435456000L);
+                    var totalFormatted = CaseFile.FormatFileSize(MainWindow.StorageLimitBytes);
                     StorageText.Text = $"{usedFormatted} / {totalFormatted}";
 
                     var progressWidth = (Math.Min(percentage, 100) / 100) * 60;
