@@ -76,7 +76,7 @@ namespace alteNor.Helpers
                     Op = "upsert",
                     Uid = e.RemoteKey,
                     Data = BuildPayload(e, enc),
-                    ClientUuids = NormalizeUuidList(originalKey != null && eventClientUuids.TryGetValue(originalKey, out var cu) ? cu : null)
+                    ClientUuids = NormalizeUuidList(eventClientUuids.TryGetValue(originalKey, out var cu) ? cu : null)
                 });
             }
 
