@@ -119,7 +119,7 @@ WHERE Id = $id;";
         }
         #endregion
 
-        // replace children from server snapshot
+        // replace children from server snapshot, unless the local case is newer
         var caseId = localId.Value;
 
         if (clientUids is not null && !preserveNewerLocalCase)
@@ -169,7 +169,7 @@ WHERE Id = $id;";
             }
         }
 
-        if (notes is not null)
+        if (notes is not null && !preserveNewerLocalCase)
         {
             await using var delNotes = conn.CreateCommand();
             delNotes.CommandText = "DELETE FROM CaseNotes WHERE CaseId = $cid;";
@@ -190,7 +190,7 @@ VALUES ($cid, $uid, $nd, $t, $ca);";
             }
         }
 
-        if (deadlines is not null)
+        if (deadlines is not null && !preserveNewerLocalCase)
         {
             await using var delDl = conn.CreateCommand();
             delDl.CommandText = "DELETE FROM CaseDeadlines WHERE CaseId = $cid;";
@@ -213,7 +213,7 @@ VALUES ($cid, $uid, $due, $p, $ra, $ca, $ua);";
             }
         }
 
-        if (files is not null)
+        if (files is not null && !preserveNewerLocalCase)
         {
             var existingFiles = new Dictionary<string, (string filePath, string originalFileName)>();
             await using var existingCmd = conn.CreateCommand();
